@@ -1,0 +1,22 @@
+using Tellano.PmacOPC;
+using Tellano.Utils;
+using PmacLogManager;
+
+
+namespace QuaveTo
+{
+    /// <summary>
+    /// Plain pair of an item id and its value.
+    /// </summary>
+    public class ItemDef
+    {
+        public string ID;
+        public object Value;
+
+        public ItemDef(string id, object val)
+        {
+            ID = id;
+            Value = val;
+        }
+    }
+} // QuaveTo
