@@ -1,15 +1,18 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.Configuration;
 using Tellano.PmacOPC.PmacConnection.Interfaces;
 
-namespace Tellano.PmacOPC.PmacConnection
+namespace ConfigurationManager
 {
     /// <summary>
     /// Each property reads its key from appSettings on every access; nothing is cached here. If a
     /// key is missing from the config file, GetValue throws InvalidOperationException.
     /// </summary>
-    public class Configuration : IConfiguration
+    public static class Configuration
     {
-        public string PmacType
+        public static string PmacType
         {
             get
             {
@@ -20,20 +23,19 @@ namespace Tellano.PmacOPC.PmacConnection
             }        
         }
 
-        public string PmacSiteDatabaseLocation
+        public static string PmacDatabase
         {
             get
             {
                 AppSettingsReader appSettingsReader = new AppSettingsReader();
 
-                // The key is "PmacDatabase", not the property name, so renaming either side breaks
-                // the lookup. PmacDataLocation likewise reads "PmacDataFolder".
+                // PmacDataLocation reads "PmacDataFolder" and PmacLGRLocation "PmacLGRFolder".
                 object config = appSettingsReader.GetValue("PmacDatabase", typeof(string));
                 return (string)config;
             }
         }
 
-        public string PmacDataLocation
+        public static string PmacDataLocation
         {
             get
             {
@@ -43,7 +45,7 @@ namespace Tellano.PmacOPC.PmacConnection
             }
         }
 
-        public string webUsername
+        public static string WebUsername
         {
             get
             {
@@ -56,7 +58,7 @@ namespace Tellano.PmacOPC.PmacConnection
         /// <summary>
         /// Read from the config file as plain text, like the username.
         /// </summary>
-        public string webPassword
+        public static string WebPassword
         {
             get
             {
@@ -70,7 +72,7 @@ namespace Tellano.PmacOPC.PmacConnection
         /// The time-conversion and daylight-saving options come back as raw strings; any conversion
         /// to a flag is left to callers.
         /// </summary>
-        public string convertLocalSystemTime
+        public static string ConvertLocalSystemTime
         {
             get
             {
@@ -80,7 +82,7 @@ namespace Tellano.PmacOPC.PmacConnection
             }
         }
 
-        public string convertBaseSystemTime
+        public static string ConvertBaseSystemTime
         {
             get
             {
@@ -90,7 +92,7 @@ namespace Tellano.PmacOPC.PmacConnection
             }
         }
 
-        public string addDaylightSavingsOffset
+        public static string AddDaylightSavingsOffset
         {
             get
             {
@@ -98,6 +100,100 @@ namespace Tellano.PmacOPC.PmacConnection
                 object config = appSettingsReader.GetValue("addDaylightSavingsOffset", typeof(string));
                 return (string)config;
             }
+        }
+            public static string PmacLGRLocation
+        {
+            get { return Read<string>("PmacLGRFolder"); }
+        }
+
+        /// <summary>
+        /// Path of the INI file that IniHelper.IniReader reads (Local backend).
+        /// </summary>
+        public static string IniFile
+        {
+            get { return Read<string>("IniFile"); }
+        }
+
+        public static string OutputConnectionString
+        {
+            get { return Read<string>("OutputConnectionString"); }
+        }
+
+        public static bool WebUseSSL
+        {
+            get { return Read<bool>("WebUseSSL"); }
+        }
+
+        /// <summary>
+        /// Milliseconds the refresh thread sleeps between passes.
+        /// </summary>
+        public static int RefreshRate
+        {
+            get { return Read<int>("RefreshRate"); }
+        }
+
+        public static bool WriteToDatabase
+        {
+            get { return Read<bool>("WriteToDatabase"); }
+        }
+
+        /// <summary>
+        /// "Unix" or a DateTime format string for the timestamp items.
+        /// </summary>
+        public static string TimeStampFormat
+        {
+            get { return Read<string>("TimeStampFormat"); }
+        }
+
+        public static string LogFileDays
+        {
+            get { return Read<string>("LogFileDays"); }
+        }
+
+        /// <summary>
+        /// The folder that holds the logs folder and LastReadRefs.txt.
+        /// </summary>
+        public static string CurrentDirectory
+        {
+            get { return Environment.CurrentDirectory; }
+        }
+
+        /// <summary>
+        /// Throws ConfigurationErrorsException naming every setting that the chosen PmacType needs
+        /// and the config file lacks.
+        /// </summary>
+        public static void CheckConfigFileFields()
+        {
+            NameValueCollection settings = System.Configuration.ConfigurationManager.AppSettings;
+            List<string> required = new List<string> { "PmacType", "RefreshRate", "WriteToDatabase", "TimeStampFormat" };
+            string type = settings["PmacType"];
+            if (type == "Cloud")
+            {
+                required.AddRange(new[] { "PmacDatabase", "WebUseSSL", "webUsername", "webPassword" });
+            }
+            else if (type == "Local")
+            {
+                required.Add("IniFile");
+            }
+            else
+            {
+                required.AddRange(new[] { "PmacDatabase", "PmacDataFolder", "PmacLGRFolder" });
+            }
+            if (settings["WriteToDatabase"] == "true")
+            {
+                required.Add("OutputConnectionString");
+            }
+            List<string> missing = required.FindAll(key => settings[key] == null);
+            if (missing.Count > 0)
+            {
+                throw new ConfigurationErrorsException("Missing app settings: " + string.Join(", ", missing));
+            }
+        }
+
+        private static T Read<T>(string key)
+        {
+            AppSettingsReader appSettingsReader = new AppSettingsReader();
+            return (T)appSettingsReader.GetValue(key, typeof(T));
         }
     }
 }

@@ -4,8 +4,6 @@ namespace Tellano.PmacOPC.PmacConnection
   using Tellano.PmacOPC.PmacConnection.EnterprisePmac;
   using Tellano.PmacOPC.PmacConnection.Interfaces;
   using Tellano.PmacOPC.PmacConnection.UtiliCore;
-  using Configuration;
-  using LogManager;
   
   /// <summary>
   /// Pmac connection factory

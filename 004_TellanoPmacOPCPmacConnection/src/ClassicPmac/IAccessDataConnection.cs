@@ -12,7 +12,6 @@ namespace Tellano.PmacOPC.PmacConnection.ClassicPmac
     public interface IAccessDataConnection
     {
         DataTable PopulateDataTable(string query, Dictionary<string, Object> parameters, Boolean outputConn = false);
-        void UpdateTable(string query, Dictionary<string, Object> parameters, Boolean outputConn = false);
         /// <summary>
         /// Each array is one record; outputConn selects the output connection.
         /// </summary>

@@ -237,7 +237,7 @@ namespace Tellano.PmacOPC.PmacConnection.ClassicPmac
                 // Get the command message already stored
                 byte[] oldMessage = (byte[])SK.GetValue("Message", new byte[0]);
                 // Add another request onto the end
-                byte[] newMessage = new byte[oldMessage.Length + cmd.Length];
+                byte[] newMessage = new byte[oldMessage.Length + cmd.Length / 2];
                 oldMessage.CopyTo(newMessage, 0);
                 // cmd always has an even number of hex digits (6 + 4 + 2, or 6 + 4 + an
                 // even-padded value), which StringToByteArray needs. New bytes go after the
@@ -246,10 +246,10 @@ namespace Tellano.PmacOPC.PmacConnection.ClassicPmac
                 SK.SetValue("Message", newMessage);
                 // Create a key for this request so PLC knows what to retrieve
                 RegistryKey IK = SK.CreateSubKey("MemLocation" + (SK.SubKeyCount + 1).ToString("X4"));
-                SK.SetValue("Progress", 0, RegistryValueKind.DWord);
-                SK.SetValue("MemStart", start, RegistryValueKind.DWord);
-                SK.SetValue("MemEnd", end, RegistryValueKind.DWord);
-                SK.SetValue("MemoryNewValue", StringToByteArray(request), RegistryValueKind.Binary);
+                IK.SetValue("Progress", 0, RegistryValueKind.DWord);
+                IK.SetValue("MemStart", start, RegistryValueKind.DWord);
+                IK.SetValue("MemEnd", end, RegistryValueKind.DWord);
+                IK.SetValue("MemoryNewValue", StringToByteArray(request), RegistryValueKind.Binary);
                 IK.Close();
                 SK.Close();
             }
@@ -504,7 +504,8 @@ namespace Tellano.PmacOPC.PmacConnection.ClassicPmac
                         // requested window are included, e.g. rate 10 moves each end by 1,000 ms.
                         startTime = startTime.AddMilliseconds(-rate * 100);
                         endTime = endTime.AddMilliseconds(rate * 100);
-                        DateTime fileEndTime = startDate.AddMilliseconds(count);
+                        // The last sample is one interval before the end of the span the samples cover.
+                        DateTime fileEndTime = startDate.AddMilliseconds(count - rate * 100);
                         // A file is used only if it overlaps the widened window. The first
                         // overlapping file in listing order supplies the whole result and later
                         // files are not read.
@@ -512,7 +513,8 @@ namespace Tellano.PmacOPC.PmacConnection.ClassicPmac
                         {
                             DateTime realStartTime = startTime < startDate ? startDate : startTime;
                             DateTime realEndTime = endTime > fileEndTime ? fileEndTime : endTime;
-                            stream.Position = 78 + (long)((realStartTime - startTime).TotalMilliseconds * size / (rate * 100));
+                            // The readers skip from the file's start to realStartTime themselves.
+                            stream.Position = 78;
                             // Each mode has a different data format
                             switch (mode)
                             {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.OleDb;
 using System.Data.SqlClient;
+using System.Globalization;
 
 namespace Tellano.PmacOPC.PmacConnection.EnterprisePmac
 {
@@ -22,6 +23,53 @@ namespace Tellano.PmacOPC.PmacConnection.EnterprisePmac
         private string ConnectionString
         {
             get { return IniHelper.IniReader.ConnStr; }
+        }
+
+        /// <summary>
+        /// Fills a DataTable from the query and its parameters on the connection that outputConn
+        /// selects, opened and closed around the call as in UpdateTable.
+        /// </summary>
+        public DataTable PopulateDataTable(string query, Dictionary<string, object> parameters, bool outputConn = false)
+        {
+            PmacLogManager.LogWriter.LogDebug("EnterprisePmac.AccessDataConnection.PopulateDataTable query:" + query);
+            CreateConnection();
+
+            if (outputConn)
+            {
+                OpenOutputConnection();
+            }
+            else
+            {
+                OpenConnection();
+            }
+
+            DataTable dt = new DataTable();
+            dt.Locale = CultureInfo.InvariantCulture;
+
+            try
+            {
+                SqlCommand cmd = new SqlCommand(query, outputConn ? outputConnection : connection);
+
+                foreach (KeyValuePair<string, object> kvp in parameters)
+                {
+                    cmd.Parameters.AddWithValue(kvp.Key, kvp.Value);
+                }
+
+                dt.Load(cmd.ExecuteReader());
+            }
+            finally
+            {
+                if (outputConn)
+                {
+                    CloseOutputConnection();
+                }
+                else
+                {
+                    CloseConnection();
+                }
+            }
+
+            return dt;
         }
 
         /// <summary>

@@ -2,8 +2,6 @@ using System;
 using System.Data;
 using System.Collections.Generic;
 using System.Data.SqlClient;
-using LogManager;
-using Configuration;
 
 namespace Tellano.PmacOPC.PmacConnection.EnterprisePmac
 {

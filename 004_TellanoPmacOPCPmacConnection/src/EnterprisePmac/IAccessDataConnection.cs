@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Data;
-using Tellano.sysMacConfig;
 
 namespace Tellano.PmacOPC.PmacConnection.EnterprisePmac
 {

@@ -7,8 +7,6 @@ namespace Tellano.PmacOPC.PmacConnection.UtiliCore
   using System.Collections.ObjectModel;
   using System.IO;
   using System.Net;
-  using Configuration;
-  using LogManager;
   using Tellano.PmacOPC.PmacConnection.Interfaces;
   
   /// <summary>
