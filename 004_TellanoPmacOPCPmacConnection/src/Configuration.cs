@@ -173,7 +173,7 @@ namespace ConfigurationManager
             }
             else if (type == "Local")
             {
-                required.Add("IniFile");
+                required.AddRange(new[] { "IniFile", "convertBaseSystemTime", "convertLocalSystemTime", "addDaylightSavingsOffset" });
             }
             else
             {

@@ -10,14 +10,17 @@ namespace IniHelper
     public static class IniReader
     {
         private static Dictionary<string, string> values;
+        private static string loadedFile;
 
         /// <summary>
-        /// Reads the file again; the properties load it on first use when Load was not called.
+        /// Reads the file again; the properties load it on first use when Load was not called, and
+        /// when the setting names another file.
         /// </summary>
         public static void Load()
         {
+            string file = ConfigurationManager.Configuration.IniFile;
             Dictionary<string, string> read = new Dictionary<string, string>(System.StringComparer.OrdinalIgnoreCase);
-            foreach (string line in File.ReadAllLines(ConfigurationManager.Configuration.IniFile))
+            foreach (string line in File.ReadAllLines(file))
             {
                 string text = line.Trim();
                 int equals = text.IndexOf('=');
@@ -27,6 +30,7 @@ namespace IniHelper
                 }
             }
             values = read;
+            loadedFile = file;
         }
 
         public static string DatDir
@@ -49,7 +53,7 @@ namespace IniHelper
 
         private static string Get(string key)
         {
-            if (values == null)
+            if (values == null || loadedFile != ConfigurationManager.Configuration.IniFile)
             {
                 Load();
             }

@@ -2,6 +2,7 @@
 // argument) selects through PmacFactory, and calls each IPmac method on the sample data.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using Tellano.PmacOPC.PmacConnection;
 using Tellano.PmacOPC.PmacConnection.Interfaces;
@@ -14,6 +15,9 @@ class Program
         {
             AppDomain.CurrentDomain.SetData("APP_CONFIG_FILE", Path.GetFullPath(args[0]));
         }
+        // The Local and Cloud output paths read timestamps as day/month/year text, as the UK
+        // machines the program runs on write them.
+        CultureInfo.CurrentCulture = new CultureInfo("en-GB");
         IPmac pmac = PmacFactory.Create();
         Console.WriteLine("Backend: " + pmac.GetType().FullName);
         Console.WriteLine("Sites: " + string.Join(", ", pmac.GetSiteList()));
