@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 
 
 using Tellano.PmacOPC.PmacConnection;
@@ -881,7 +882,7 @@ namespace HDAPluginDBA
             // sites level
             if ((currentBranch == root.Branches[0]) && (currentBranch.Branches.Count == 0))
             {
-                string[] sites = pmac.GetSiteList();
+                string[] sites = pmac.GetSiteList().ToArray();
                 
                 foreach (string site in sites)
                 {
@@ -898,7 +899,7 @@ namespace HDAPluginDBA
             
             if ((currentBranch.Parent != null) && (currentBranch.Parent == root.Branches[0]) && (currentBranch.Branches.Count == 0))
             {
-                string[] channels = pmac.GetChannels(currentBranch.Name);
+                string[] channels = pmac.GetChannels(currentBranch.Name).ToArray();
                 
                 foreach (var ch in channels)
                 {
