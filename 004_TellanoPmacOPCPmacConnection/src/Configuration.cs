@@ -107,7 +107,7 @@ namespace ConfigurationManager
         }
 
         /// <summary>
-        /// Path of the INI file that IniHelper.IniReader reads (Local backend).
+        /// Path of the INI file that IniHelper.IniReader reads (DatDir, LgrDir, ConnStr).
         /// </summary>
         public static string IniFile
         {
@@ -165,7 +165,7 @@ namespace ConfigurationManager
         public static void CheckConfigFileFields()
         {
             NameValueCollection settings = System.Configuration.ConfigurationManager.AppSettings;
-            List<string> required = new List<string> { "PmacType", "RefreshRate", "WriteToDatabase", "TimeStampFormat" };
+            List<string> required = new List<string> { "PmacType", "IniFile", "RefreshRate", "WriteToDatabase", "TimeStampFormat" };
             string type = settings["PmacType"];
             if (type == "Cloud")
             {
@@ -173,7 +173,7 @@ namespace ConfigurationManager
             }
             else if (type == "Local")
             {
-                required.AddRange(new[] { "IniFile", "convertBaseSystemTime", "convertLocalSystemTime", "addDaylightSavingsOffset" });
+                required.AddRange(new[] { "convertBaseSystemTime", "convertLocalSystemTime", "addDaylightSavingsOffset" });
             }
             else
             {

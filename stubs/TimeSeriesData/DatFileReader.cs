@@ -68,6 +68,10 @@ namespace tellano.timeSeriesData
         public double[] Values { get; private set; }
     }
 
+    public class DataRecordCollection : List<IDataRecord>
+    {
+    }
+
     public class DatContents
     {
         private readonly byte[] samples;
@@ -96,9 +100,9 @@ namespace tellano.timeSeriesData
         /// <summary>
         /// The records whose times fall from start to end, both included.
         /// </summary>
-        public List<IDataRecord> GetData(DateTime start, DateTime end)
+        public DataRecordCollection GetData(DateTime start, DateTime end)
         {
-            List<IDataRecord> records = new List<IDataRecord>();
+            DataRecordCollection records = new DataRecordCollection();
             for (int i = 0; i < Count; i++)
             {
                 DateTime time = Header.Start + TimeSpan.FromTicks(Header.Interval.Ticks * i);

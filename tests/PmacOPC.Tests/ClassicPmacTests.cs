@@ -34,6 +34,7 @@ namespace PmacOPC.Tests
                 { "PmacDatabase", site },
                 { "PmacDataFolder", dat },
                 { "PmacLGRFolder", folder },
+                { "IniFile", Path.Combine(folder, "pmac.ini") },
                 { "OutputConnectionString", "Data Source=" + output },
                 { "RefreshRate", "10" },
                 { "WriteToDatabase", "true" },

@@ -13,7 +13,6 @@ using Tellano;
 using tellano.PMAC;
 using Tellano.PmacOPC;
 using tellano.timeSeriesData;
-using Tellano.Utils;
 using PMAC_LGR;
 
 namespace QuaveTo
@@ -117,7 +116,7 @@ namespace QuaveTo
             PmacLogManager.LogWriter.LogInfo("ServerAdapt.RefreshThread: Setup");
 
             string curFileName = @"LastReadRefs.txt";
-            string curFilePath = curDir + @"\" + curFileName;
+            string curFilePath = Path.Combine(curDir, curFileName);
             IList<CurFileDatum> curDateFileContents = new List<CurFileDatum>();
 
             // Strategy codes that are never read. A DAT header with one of these strategies makes
@@ -236,8 +235,8 @@ namespace QuaveTo
                     // they are.
                     if(pmacType != "Local")
                     {
-                        datFolder = Configuration.PmacDataLocation + @"\";
-                        lgrFolder = Configuration.PmacLGRLocation + @"\";
+                        datFolder = Configuration.PmacDataLocation + Path.DirectorySeparatorChar;
+                        lgrFolder = Configuration.PmacLGRLocation + Path.DirectorySeparatorChar;
                     }
                     else
                     {
@@ -554,7 +553,7 @@ namespace QuaveTo
         {
             PmacLogManager.LogWriter.LogInfo("LogFileUpdate()");
 
-            string logDirectory = Configuration.CurrentDirectory + @"\logs\";
+            string logDirectory = Path.Combine(Configuration.CurrentDirectory, "logs") + Path.DirectorySeparatorChar;
             int configFileDays = 0;
             // A non-numeric setting turns pruning off. Zero or a negative value keeps no files, so
             // every file in the logs directory is deleted.
@@ -634,6 +633,11 @@ namespace QuaveTo
         }
         
         internal static PmacEventSource PmacEventSource {get; private set;}
+
+        /// <summary>
+        /// The alarm-and-events servers the host registered after AlarmEventServer.Create.
+        /// </summary>
+        public static AEServerList AEServers = new AEServerList();
         public static bool Shutdown {get {return shutdown;}}
     } // AppPlugin
 }

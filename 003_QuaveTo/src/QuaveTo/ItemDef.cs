@@ -1,6 +1,4 @@
 using Tellano.PmacOPC;
-using Tellano.Utils;
-using PmacLogManager;
 
 
 namespace QuaveTo

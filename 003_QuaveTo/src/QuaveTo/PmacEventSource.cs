@@ -316,8 +316,8 @@ namespace QuaveTo
                     // can be appended directly.
                     if (pmacType != "Local")
                     {
-                        pmacDataFolder = appSettingsReader.GetValue("PmacDataFolder", typeof(String)).ToString() + "\\";
-                        pmacLGRFolder = appSettingsReader.GetValue("PmacLGRFolder", typeof(String)).ToString() + "\\";
+                        pmacDataFolder = appSettingsReader.GetValue("PmacDataFolder", typeof(String)).ToString() + System.IO.Path.DirectorySeparatorChar;
+                        pmacLGRFolder = appSettingsReader.GetValue("PmacLGRFolder", typeof(String)).ToString() + System.IO.Path.DirectorySeparatorChar;
                     }
                     else
                     {
@@ -1069,7 +1069,7 @@ namespace QuaveTo
                         _timestampItemData = new ItemData()
                         {
                             name = siteIDStrPad + ".TIMESTAMP" + channelStrPad3 + " (" + file_Desc + ")",
-                            handle = IDToHandle.GetHandle(siteID, channel, 9),
+                            handle = IDToHandle.GetHandle(siteID, channel, 8),
                             itemDefs = _sharedDefs_GoodReadTime,
                             Value = tmstmpstr
                         };
@@ -1077,7 +1077,7 @@ namespace QuaveTo
                         _lastReadItemData = new ItemData()
                         {
                             name = siteIDStrPad + "." + channelStrPad2 + " (" + file_Desc + ").LastReadTime",
-                            handle = IDToHandle.GetHandle(siteID, channel, 17),
+                            handle = IDToHandle.GetHandle(siteID, channel, 16),
                             itemDefs = _sharedDefs_GoodReadTime,
                             Value = tmstmpstr
                         };
@@ -1255,7 +1255,7 @@ namespace QuaveTo
             // Folder resolution here matches Load. Both must point at the same logger files.
             if (pmacType != "Local")
             {
-                pmacLGRFolder = appSettingsReader.GetValue("PmacLGRFolder", typeof(String)).ToString() + "\\";
+                pmacLGRFolder = appSettingsReader.GetValue("PmacLGRFolder", typeof(String)).ToString() + System.IO.Path.DirectorySeparatorChar;
             }
             else
             {
