@@ -226,7 +226,7 @@ namespace QuaveTo
 								// Zoek naar eventSource
 								foreach (ConfigBuilder.ItemData itemData in AppPlugin.PmacEventSource.Items)
 								{
-									if (itemData.handle == es.DAItemIndex)
+									if (itemData != null && itemData.handle == es.DAItemIndex)
 									{
 										// This break only leaves the foreach loop. The switch ends
 										// at the break after the catch.
@@ -266,7 +266,7 @@ namespace QuaveTo
 							// Zoek naar eventSource
 							foreach (ConfigBuilder.ItemData itemData in AppPlugin.PmacEventSource.Items)
 							{
-								if (itemData.handle == es.DAItemIndex)
+								if (itemData != null && itemData.handle == es.DAItemIndex)
 								{
 									// When the flag is false, the device ID is ignored even if it
 									// holds a value.
@@ -554,7 +554,7 @@ namespace QuaveTo
 							// Zoek naar eventSource
 							foreach (ConfigBuilder.ItemData itemData in AppPlugin.PmacEventSource.Items)
 							{
-								if (itemData.handle == es.DAItemIndex)
+								if (itemData != null && itemData.handle == es.DAItemIndex)
 								{
 									// There is no break, so if several items share the handle, the
 									// last one sets the ID. If no item matches, the entry stays

@@ -75,6 +75,34 @@ class Program
             Console.WriteLine("Request " + Path.GetFileName(request) + ": site " + File.ReadAllText(Path.Combine(request, "PMACID.DWord")) + ", message " + File.ReadAllText(Path.Combine(request, "Message.Binary")));
         }
 
+        AlarmEventServer first = AlarmEventServer.Create();
+        AlarmEventServer second = AlarmEventServer.Create();
+        AppPlugin.AEServers.Add(first);
+        AppPlugin.AEServers.Add(second);
+        Console.WriteLine("AE servers registered: " + AlarmEventServer.GetAllServerInstances().Length + ", root area " + AlarmEventServer.RootEventArea.Name);
+        EventArea area = new EventArea("Sites", AlarmEventServer.RootEventArea);
+        EventSource signal = new EventSource(area, "0101 Entrada", AlarmEventServer.CatValueChange, Handle("0101.PE001"));
+        EventSource device = new EventSource(area, "0202 Filtro", AlarmEventServer.CatDeviceFailure, Handle("0202.PF001"));
+        new EventSource(area, "0303 Vazao", AlarmEventServer.CatLevel, Handle("0303.P001"));
+        Console.WriteLine("Signal Change attributes (CV): " + string.Join(", ", AlarmEventServer.GetAttributeValues(signal)));
+        Console.WriteLine("Device Failure attributes (CV, DEVICE NAME): " + string.Join(", ", AlarmEventServer.GetAttributeValues(device)));
+        string[] itemIds, nodeNames;
+        Guid[] clsids;
+        int rc = first.TranslateToItemIDs("Sites.0303 Vazao", 21, "PVLEVEL", "HI", new[] { 4 }, out itemIds, out nodeNames, out clsids);
+        Console.WriteLine("TranslateToItemIDs Level: " + rc + ", CV item " + itemIds[0] + ", server " + clsids[0]);
+        Console.WriteLine("Unknown source: " + first.TranslateToItemIDs("Sites.9999", 21, "PVLEVEL", null, new[] { 4 }, out itemIds, out nodeNames, out clsids));
+        Console.WriteLine("Unknown category: " + first.TranslateToItemIDs("Sites.0303 Vazao", 99, "PVLEVEL", null, new[] { 4 }, out itemIds, out nodeNames, out clsids));
+        Console.WriteLine("Unknown condition: " + first.TranslateToItemIDs("Sites.0303 Vazao", 21, "TRIP", null, new[] { 4 }, out itemIds, out nodeNames, out clsids));
+        int mask, count;
+        first.QueryAvailableFilters(out mask);
+        Console.WriteLine("Available filters: 0x" + mask.ToString("X"));
+        int[] categories;
+        string[] descriptions;
+        Console.WriteLine("QueryEventCategories (base default): 0x" + first.QueryEventCategories(7, out count, out categories, out descriptions).ToString("X"));
+        new EventSubscription(first.Subscriptions);
+        first.Remove();
+        Console.WriteLine("After Remove of the server with a subscription: " + AlarmEventServer.GetAllServerInstances().Length + " server(s), " + first.Subscriptions.Count + " subscription(s) left on it");
+
         DateTime before = DateTime.Now;
         plugin.ShutdownSignal();
         Console.WriteLine("ShutdownSignal returned after " + (DateTime.Now - before).TotalSeconds.ToString("0.0") + " s; refresh thread stopped: " + AppPlugin.Shutdown);

@@ -55,6 +55,7 @@ namespace QuaveTo
                 PmacEventSource.Load();
                 PmacLogManager.LogWriter.LogInfo("PmacEventSource.CreateServerItems()");
                 PmacEventSource.CreateServerItems(cbAddItem);
+                AlarmEventServer.InitStaticDefs(this, '.');
                 myThread = new Thread(this.RefreshThread);
                 myThread.Name = "Item Update/Simulation";
                 myThread.Priority = ThreadPriority.AboveNormal;
