@@ -92,13 +92,7 @@ namespace PmacOPC.Tests
         [Fact]
         public void OutputRowsSkipDuplicates()
         {
-            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("en-GB");
-            IPmac pmac = PmacFactory.Create();
-            List<object[]> rows = new List<object[]> { new object[] { 12, 1, "0012", TestEnv.Start, 1.5 } };
-            pmac.InsertNewOutputData(rows);
-            rows.Add(new object[] { 12, 1, "0012", TestEnv.Start.AddMinutes(1), 2.5 });
-            pmac.InsertNewOutputData(rows);
-            Assert.Equal(new object[] { 1.5, 2.5 }, TestEnv.Query(output, "SELECT Data FROM CelloData ORDER BY Timestamp").Select(r => r[0]));
+            LocalPmacTests.InsertTwiceSkipsTheDuplicate(output);
         }
 
         [Fact]

@@ -77,6 +77,14 @@ namespace PmacOPC.Tests
         [Fact]
         public void OutputRowsSkipDuplicates()
         {
+            InsertTwiceSkipsTheDuplicate(output);
+        }
+
+        /// <summary>
+        /// A batch whose first row is already stored: that row is skipped and the rest inserted.
+        /// </summary>
+        public static void InsertTwiceSkipsTheDuplicate(string output)
+        {
             // The row-by-row path reads the timestamp as day/month/year text, as the UK machines
             // the program runs on write it.
             System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("en-GB");
@@ -122,7 +130,12 @@ namespace PmacOPC.Tests
                 TestEnv.Settings(settings);
                 // Base conversion adds the zone's standard offset, one hour here.
                 Assert.Equal(new[] { 63f, 64f, 65f }, read());
+                // Local conversion adds the zone's offset now, in December one hour too.
                 settings["convertBaseSystemTime"] = "false";
+                settings["convertLocalSystemTime"] = "true";
+                TestEnv.Settings(settings);
+                Assert.Equal(new[] { 63f, 64f, 65f }, read());
+                settings["convertLocalSystemTime"] = "false";
                 settings["addDaylightSavingsOffset"] = "true";
                 TestEnv.Settings(settings);
                 var shifted = PmacFactory.Create().GetData("0012", "1", "Data", july, july);
