@@ -25,13 +25,9 @@ namespace QuaveTo
         public EventAttributeDef(int id, string name, Type type)
         {
             ID = id;
-            Name = name;
-            Type = type;
         }
 
         public int ID { get; private set; }
-        public string Name { get; private set; }
-        public Type Type { get; private set; }
     }
 
     public class SubConditionDef
@@ -49,12 +45,10 @@ namespace QuaveTo
         public ConditionDef(string name, int severity, SubConditionDef[] subConditions = null)
         {
             Name = name;
-            Severity = severity;
             SubConditions = subConditions ?? new SubConditionDef[0];
         }
 
         public string Name { get; private set; }
-        public int Severity { get; private set; }
         public SubConditionDef[] SubConditions { get; private set; }
     }
 

@@ -36,15 +36,12 @@ namespace ConfigBuilder
 {
     public enum OPCQuality : short
     {
-        BAD = 0,
-        UNCERTAIN = 64,
         GOOD = 192,
     }
 
     public enum OPCAccess : short
     {
         READABLE = 1,
-        WRITEABLE = 2,
         READWRITEABLE = 3,
     }
 

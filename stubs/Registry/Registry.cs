@@ -10,7 +10,6 @@ namespace Microsoft.Win32
 {
     public enum RegistryValueKind
     {
-        Unknown = 0,
         String = 1,
         Binary = 3,
         DWord = 4,
@@ -28,7 +27,7 @@ namespace Microsoft.Win32
         }
     }
 
-    public sealed class RegistryKey : IDisposable
+    public sealed class RegistryKey
     {
         private readonly string folder;
         private readonly bool writable;
@@ -100,10 +99,6 @@ namespace Microsoft.Win32
         }
 
         public void Close()
-        {
-        }
-
-        public void Dispose()
         {
         }
 

@@ -13,15 +13,6 @@ namespace System.Data.SqlClient
     {
         internal SqliteConnection Inner = new SqliteConnection();
 
-        public SqlConnection()
-        {
-        }
-
-        public SqlConnection(string connectionString)
-        {
-            ConnectionString = connectionString;
-        }
-
         /// <summary>
         /// Only Data Source is handed on; SQL Server keys such as Initial Catalog are dropped.
         /// </summary>
@@ -119,11 +110,7 @@ namespace System.Data.SqlClient
     [Flags]
     public enum SqlBulkCopyOptions
     {
-        Default = 0,
-        KeepIdentity = 1,
-        CheckConstraints = 2,
         TableLock = 4,
-        KeepNulls = 8,
         FireTriggers = 16,
         UseInternalTransaction = 32,
     }
