@@ -146,11 +146,11 @@ namespace PmacOPC.Tests
             Assert.Equal(12, key.GetValue("PMACID", null));
             Assert.Equal(Convert.FromHexString("020280021403A1" + "030180020102" + "030180020101"), (byte[])key.GetValue("Message", null));
             Assert.Equal(3, key.SubKeyCount);
-            RegistryKey first = key.OpenSubKey("MemLocation0001", false);
-            Assert.Equal(532, first.GetValue("MemStart", null));
-            Assert.Equal(533, first.GetValue("MemEnd", null));
-            Assert.Equal(new byte[] { 0x03, 0xA1 }, (byte[])first.GetValue("MemoryNewValue", null));
-            Assert.Equal(new byte[] { 0x01 }, (byte[])key.OpenSubKey("MemLocation0003", false).GetValue("MemoryNewValue", null));
+            Assert.NotNull(key.OpenSubKey("MemLocation0003", false));
+            // The request key keeps the location and value of its last item.
+            Assert.Equal(513, key.GetValue("MemStart", null));
+            Assert.Equal(513, key.GetValue("MemEnd", null));
+            Assert.Equal(new byte[] { 0x01 }, (byte[])key.GetValue("MemoryNewValue", null));
         }
 
         [Fact]

@@ -246,10 +246,10 @@ namespace Tellano.PmacOPC.PmacConnection.ClassicPmac
                 SK.SetValue("Message", newMessage);
                 // Create a key for this request so PLC knows what to retrieve
                 RegistryKey IK = SK.CreateSubKey("MemLocation" + (SK.SubKeyCount + 1).ToString("X4"));
-                IK.SetValue("Progress", 0, RegistryValueKind.DWord);
-                IK.SetValue("MemStart", start, RegistryValueKind.DWord);
-                IK.SetValue("MemEnd", end, RegistryValueKind.DWord);
-                IK.SetValue("MemoryNewValue", StringToByteArray(request), RegistryValueKind.Binary);
+                SK.SetValue("Progress", 0, RegistryValueKind.DWord);
+                SK.SetValue("MemStart", start, RegistryValueKind.DWord);
+                SK.SetValue("MemEnd", end, RegistryValueKind.DWord);
+                SK.SetValue("MemoryNewValue", StringToByteArray(request), RegistryValueKind.Binary);
                 IK.Close();
                 SK.Close();
             }
