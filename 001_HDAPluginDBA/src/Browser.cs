@@ -130,12 +130,12 @@ namespace HDAPluginDBA
                 }
 
                 // A single "*" filter loads every site and channel at once in place of the lazy
-                // fill. filter[0] must not be null here, or Equals throws.
+                // fill; a null filter[0] means no filter.
                 if (1 == filter.Length)
                 {
-                    if (filter[0].Equals("*"))
+                    if ("*".Equals(filter[0]))
                     {
-                        rtc = LoadItemTree();
+                        rtc |= LoadItemTree();
                     }
                 }
 
@@ -153,7 +153,7 @@ namespace HDAPluginDBA
 
                 LogWriter.LogDebug("Browser.CreateBrowser: attrID= " + (attrID == null ? "null" : attrID.Length.ToString())
                     + " bOperator=" + (branchOperators == null ? "null" : branchOperators.Length.ToString())
-                     + " filter=" + (filter == null ? "null" : (filter.Length.ToString() + (filter.Length == 0 ? string.Empty : " filter1:" + filter[0].ToString())))
+                     + " filter=" + (filter == null ? "null" : (filter.Length.ToString() + (filter.Length == 0 ? string.Empty : " filter1:" + filter[0])))
                      + " errors= " + (errors == null ? "null" : errors.Length.ToString()) + " = " + rtc);
 
 
@@ -783,27 +783,39 @@ namespace HDAPluginDBA
         {
             LogWriter.LogDebug("Browser.LoadItemTree");
             
-            root = new Node(String.Empty);
-            root.Tag = "PMAC";
+            // The shared tree is filled in place, so other browsers keep their positions in it.
+            Node branch = root == null ? null : (Node)root.Branches[0];
+            if (branch == null)
+            {
+                root = new Node(String.Empty);
+                root.Tag = "PMAC";
 
-            Node branch = new Node("Sites");
-            branch.Tag = "Sites";
-            root.Branches.Add(branch);
-            branch.Parent = root;
+                branch = new Node("Sites");
+                branch.Tag = "Sites";
+                root.Branches.Add(branch);
+                branch.Parent = root;
+            }
 
             foreach (string s in pmac.GetSiteList())
             {
-                Node site = new Node(s);
+                Node site = branch.Find(s) ?? new Node(s);
                 site.Tag = s;
                 foreach (var c in pmac.GetChannels(s))
                 {
+                    if (site.Find(c) != null)
+                    {
+                        continue;
+                    }
                     Node channel = new Node(c);
                     channel.Tag = c;
                     channel.Parent = site;
                     channel.Items.Add("Data");
                     site.Branches.Add(channel);
                 }
-                branch.Branches.Add(site);
+                if (site.Parent == null)
+                {
+                    branch.Branches.Add(site);
+                }
                 site.Parent = branch;
             }
 

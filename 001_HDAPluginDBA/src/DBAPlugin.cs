@@ -9,15 +9,17 @@ namespace HDAPluginDBA
          public static string ServerStatusString = "running";
 
          /// <summary>
-         /// These are static lists filled by the instance constructor, so each new DBAPlugin adds
-         /// the aggregates again. The Add on the dictionary throws a duplicate key error on a
-         /// second construction.
+         /// These are static lists filled by the instance constructor; each new DBAPlugin fills
+         /// them again from the start.
          /// </summary>
          public static List<DefAggregate> Aggregates = new List<DefAggregate>();
          public static Dictionary<int, DefItemAttribute> ItemAttributes = new Dictionary<int,DefItemAttribute>();
 
          public DBAPlugin()
          {
+             Aggregates.Clear();
+             ItemAttributes.Clear();
+
              // standard aggregates that must be supported
              Aggregates.Add(Definitions.AggregatesOPCbyID[3]);
              // Average (3) and count (5) are the only aggregates that ProcessDatapoint handles.

@@ -51,7 +51,7 @@ namespace HDAPluginDBA
                     string[] s1 = s.Split(del1);
 
                     DataPointModified dp = new DataPointModified();
-                    dp.val = Convert.ToDouble(s1[2]);
+                    dp.val = Convert.ToDouble(s1[2], System.Globalization.CultureInfo.InvariantCulture);
                     // Example: "0xC0" parses the hex "C0" and gives 192.
                     dp.quality = Convert.ToInt32(s1[3].Substring(2), 16);
 

@@ -54,7 +54,7 @@ namespace HDAPluginDBA.Tests
             Browser browser = new Browser();
             int[] errors;
             object[] filters = filter == null ? new object[0] : new[] { filter };
-            Assert.Equal(0, browser.CreateBrowser(new int[filters.Length], new Browser.OperatorCodes[filters.Length], filters, out errors));
+            Assert.Equal(0, browser.CreateBrowser(filters.Select(f => 13).ToArray(), new Browser.OperatorCodes[filters.Length], filters, out errors));
             return browser;
         }
 
@@ -74,6 +74,8 @@ namespace HDAPluginDBA.Tests
         [Fact]
         public void PluginDefinesAverageCountAndTheAttributes()
         {
+            // A second plug-in in the same process defines them again, once.
+            new DBAPlugin();
             Assert.Equal(new[] { 3, 5 }, DBAPlugin.Aggregates.Select(a => a.Id));
             Assert.Equal(new[] { 1, 2, 3, 4, 7, 8, 9, 11, 12, 13 }, DBAPlugin.ItemAttributes.Keys.OrderBy(k => k));
         }
@@ -123,16 +125,25 @@ namespace HDAPluginDBA.Tests
             int[] errors;
             Assert.Equal(1, new Browser().CreateBrowser(new[] { 99, 1, 2 }, new Browser.OperatorCodes[3], new object[] { "text", "text", "text" }, out errors));
             Assert.Equal(new[] { HRESULTS.OpcUnknownAttribute, HRESULTS.OpcInvalidDataType, 0 }, errors);
+            // A null filter is no filter; an unknown attribute fails beside the "*" filter too.
+            Assert.Equal(0, new Browser().CreateBrowser(new[] { 13 }, new Browser.OperatorCodes[1], new object[] { null }, out errors));
+            Assert.Equal(1, new Browser().CreateBrowser(new[] { 99 }, new Browser.OperatorCodes[1], new object[] { "*" }, out errors));
         }
 
         [Fact]
         public void StarFilterLoadsTheWholeTree()
         {
-            Browser browser = NewBrowser("*");
+            Browser earlier = NewBrowser();
+            Browser browser = new Browser();
+            int[] errors;
+            Assert.Equal(0, browser.CreateBrowser(new[] { 13 }, new Browser.OperatorCodes[1], new object[] { "*" }, out errors));
             int count;
             string[] nodes;
             browser.GetEnum(Browser.BrowseType.OPCHDA_FLAT, out count, out nodes);
             Assert.Equal(new[] { "Sites.0012.01.Data", "Sites.0012.03.Data", "Sites.0034.01.Data" }, nodes.OrderBy(n => n));
+            // A browser made before browses the same filled tree.
+            earlier.ChangeBrowsePosition(Browser.BrowseDirection.OPCHDA_BROWSE_DOWN, "Sites");
+            Assert.Equal(new[] { "0012", "0034" }, Enum(earlier, Browser.BrowseType.OPCHDA_BRANCH));
         }
 
         [Fact]
@@ -200,6 +211,8 @@ namespace HDAPluginDBA.Tests
         public void ModifiedReadParsesTheItemFile()
         {
             DataModifiedDBA modified = new DataModifiedDBA(new HandleList(), new DataRawDBA(new HandleList()));
+            // The file's values have a decimal point whatever the server's culture.
+            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
             DataPointModified[] points = modified.GetItemData(Item("Sites.0012.01.Data"), Start, Start.AddHours(1));
             Assert.Equal(2, points.Length);
             Assert.Equal(55.5, points[0].val);
