@@ -60,6 +60,9 @@ namespace QuaveTo.Tests
                 host.WaitFor(() => File.ReadAllText(refs).Contains("0101_1_20261201000100"));
                 host.WaitFor(() => 61.0.Equals(host.Value("0101.PE001 (Pressao Entrada)")));
                 Assert.Equal("1796083260", host.Value("0101.01 (Pressao Entrada).LastReadTime"));
+                // The CurrentValue item follows the value; the timestamp item only ever holds times.
+                Assert.Equal(61.0, host.Value("0101.01 (Pressao Entrada).CurrentValue"));
+                Assert.DoesNotContain("0101.TIMESTAMP001 (Pressao Entrada)=61", host.Updates);
                 var rows = TestEnv.Query(host.Output, "SELECT Timestamp, Data, SiteRef FROM CelloData WHERE SiteID = 101 AND Channel = 1 ORDER BY Timestamp");
                 Assert.Equal(new object[] { 40.0, 42.0, 45.0, 50.0, 61.0 }, rows.Select(r => r[1]));
                 Assert.Equal("Norte", rows[0][2]);
@@ -108,6 +111,10 @@ namespace QuaveTo.Tests
         {
             using (DaHost host = new DaHost())
             {
+                File.Copy(Path.Combine(host.Dat, "0303_01.dat"), Path.Combine(host.Dat, "0303_02.dat"));
+                File.AppendAllText(Path.Combine(host.Lgr, "0303.lgr"), "[Channel 2]\nName=Caudal\nInputOffset=0\nInputRange=65535\nOutputOffset=0\nOutputRange=2000\n"
+                    + "HighThresholdEngineering=1500\nLowThresholdEngineering=100\nInputCurrentlyHigh=false\nInputCurrentlyLow=false\nHighAlarmEnabled=true\nLowAlarmEnabled=false\n"
+                    + "[Installation 2]\nChannelIndex=1\nVolumePerPulse=5\n[Alarm 2]\nIndex=2\nHighThreshold=3\nLowThreshold=1\n");
                 host.Start();
                 DeviceItemValue[] values =
                 {
@@ -142,6 +149,10 @@ namespace QuaveTo.Tests
                 // raw 230 (E6, digits reversed), then the low enable (7, 01); GPS: low threshold (3)
                 // raw 6554 (199A reversed), then the low enable.
                 Assert.Equal(new[] { "02028002103333", "02028002106E030180020101", "0202800212A991030180020101" }, messages);
+                // Cello6 channel 2 takes its own volume per pulse: 400 / 5 / (60 / 15) = 20.
+                host.Plugin.WriteItems(new[] { new DeviceItemValue { Handle = host.Handle("0303.ParPAH002 (Caudal)"), Value = 400.0 } }, out errors);
+                cello = File.ReadAllText(Path.Combine(host.Lgr, "0303.lgr"));
+                Assert.Contains("[Alarm 2]\nIndex=2\nHighThreshold=20\n", cello.Replace("\r\n", "\n"));
             }
         }
 

@@ -82,10 +82,12 @@ namespace QuaveTo
             // it then sets the event and returns.
             StopThread = new ManualResetEvent(false);
             // Waits at most 5 seconds. A pass that takes longer (sleep plus all sites) is not
-            // waited for, and the event is closed and nulled while the thread may still reach it.
-            StopThread.WaitOne(5000, true);
-            StopThread.Close();
-            StopThread = null;
+            // waited for, and the event stays open for the thread to set when it gets there.
+            if (StopThread.WaitOne(5000, true))
+            {
+                StopThread.Close();
+                StopThread = null;
+            }
         }
 
         // WriteItems
@@ -194,9 +196,9 @@ namespace QuaveTo
                     // Get OPC handles:
                     int curChannelHandle = siteHandles.GetHandle(siteId, curChannel, (int)PMACSiteConfiguration.DataMember.Chl);
                     int curDateHandle = siteHandles.GetHandle(siteId, curChannel, (int)PMACSiteConfiguration.DataMember.RdTim);
-                    // Uses the same RdTim member as curDateHandle, so this looks up the read-time
-                    // item handle.
-                    int curUnixHandle = siteHandles.GetHandle(siteId, curChannel, (int)PMACSiteConfiguration.DataMember.RdTim);
+                    // The channel's CurrentValue item (function 9), which holds the same value as
+                    // the value item.
+                    int curUnixHandle = siteHandles.GetHandle(siteId, curChannel, 9);
                     int curSecHandle = siteHandles.GetHandle(siteId, curChannel, (int)PMACSiteConfiguration.DataMember.RdSecs);
 
                     double curDatumValue = 0;
@@ -454,8 +456,8 @@ namespace QuaveTo
                         {
                             PmacLogManager.LogWriter.LogException("ServerAdapt.RefreshThread: Failed to insert all data to output database for site " + paddedSiteId + ", " + paddedChannel, e);
                             // On an SQL failure the refs file is not advanced, so the same records
-                            // are fetched and inserted again next pass. The LGR file is not closed
-                            // on this path.
+                            // are fetched and inserted again next pass.
+                            curLGRHandle.Close();
                             continue;
                         }
 

@@ -1419,10 +1419,10 @@ namespace QuaveTo
 												int logRate = clgr6.Installation.LogRate;
 
 												// The volume per pulse is taken from the
-												// installation channel with index 0, whatever
-												// channel is being written. Single throws unless
+												// installation channel of the channel being
+												// written (zero-based index). Single throws unless
 												// exactly one such channel exists.
-												double volumePerPulse = clgr6.Installation.Channels.Single( ch => ch.ChannelIndex == 0 ).VolumePerPulse;
+												double volumePerPulse = clgr6.Installation.Channels.Single( ch => ch.ChannelIndex == channel - 1 ).VolumePerPulse;
 												if( 2 == functionID || 10 == functionID )
 												{
 													// We need to convert the EU threshold -> rate -> count
