@@ -131,10 +131,12 @@ namespace QuaveTo
 										EventCondition ec =	onCreateEventCondition(cdef, itemData.AESource, ++CallbackCookie);
 										if (ec != null)
 										{
-											// Def is set here so that HandleConditionStateChange
-											// can find this condition by comparing references with
-											// the ConditionDef the source raises.
+											// Def and Source are set here so that
+											// HandleConditionStateChange can find this condition by
+											// comparing references with the ConditionDef and the
+											// source that raises it.
 											ec.Def = cdef;
+											ec.Source = itemData.AESource;
 											Conditions.Add(ec);
 										}
 									}
@@ -1046,7 +1048,7 @@ namespace QuaveTo
 			PmacConnection.LogWriter.LogInfo("AlarmEventServer.HandleConditionStateChange");
 			//This method invokes every active subscription related to the sender EventSource es
 			foreach (EventCondition ec in Conditions)
-				if (ec.Def == activeCond)		//just pointer compare is sufficient
+				if (ec.Def == activeCond && ec.Source == es)		//just pointer compare is sufficient
 					ec.onHandleStateChange(eventTime, activeCond, activeSubCondName, attributes);
 		}
 	}

@@ -228,6 +228,7 @@ namespace QuaveTo
     public class EventCondition
     {
         public ConditionDef Def;
+        public EventSource Source;
 
         public virtual void onHandleStateChange(DateTime eventTime, ConditionDef activeCondition, string activeSubConditionName, object[] attributes)
         {
