@@ -65,12 +65,12 @@ namespace Tellano.PmacOPC.PmacConnection
     public class HandleToSite
     {
         HashSet<IDMAP> mainmap = new HashSet<IDMAP>();
-        Dictionary<int, IDMAP> maindict = new Dictionary<int,IDMAP>();
+        Dictionary<IDMAP, IDMAP> maindict = new Dictionary<IDMAP,IDMAP>();
 
         public HandleToSite()
         {
             mainmap = new HashSet<IDMAP>();
-            maindict = new Dictionary<int, IDMAP>();
+            maindict = new Dictionary<IDMAP, IDMAP>();
         }
 
         public int GetHandle(uint SiteID, int channel, int functionID)
@@ -79,14 +79,15 @@ namespace Tellano.PmacOPC.PmacConnection
             IDMAP inputVal = new IDMAP(SiteID, channel, functionID);
             IDMAP outputVal = new IDMAP(SiteID, channel, functionID);
 
-            if (!maindict.TryGetValue(inputVal.GetHashCode(), out outputVal))
+            // Keyed by the IDMAP itself, so combinations whose hash codes meet stay apart.
+            if (!maindict.TryGetValue(inputVal, out outputVal))
             {
                 // new Site found
                 inputVal.SetHandle(result = (maindict.Count()+1));
                 // and store it
                 try
                 {
-                    maindict.Add(inputVal.GetHashCode(), inputVal);
+                    maindict.Add(inputVal, inputVal);
                 }
                 catch (ArgumentException ex)
                 {
@@ -104,7 +105,7 @@ namespace Tellano.PmacOPC.PmacConnection
 
         public IDMAP GetDetails(int Handle)
         {
-            foreach (KeyValuePair<int, IDMAP> kvp in maindict)
+            foreach (KeyValuePair<IDMAP, IDMAP> kvp in maindict)
             {
                 if (kvp.Value.GetHandle() == Handle)
                 {

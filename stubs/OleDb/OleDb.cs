@@ -8,7 +8,7 @@ using Microsoft.Data.Sqlite;
 
 namespace System.Data.OleDb
 {
-    public sealed class OleDbConnection
+    public sealed class OleDbConnection : IDisposable
     {
         internal readonly SqliteConnection Inner;
 
@@ -33,6 +33,11 @@ namespace System.Data.OleDb
         public void Close()
         {
             Inner.Close();
+        }
+
+        public void Dispose()
+        {
+            Inner.Dispose();
         }
     }
 

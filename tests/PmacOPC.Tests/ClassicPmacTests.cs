@@ -94,6 +94,8 @@ namespace PmacOPC.Tests
         [Fact]
         public void Attributes()
         {
+            // A second file of the same channel does not stop the attributes.
+            File.Copy(Path.Combine(folder, "dat", "0012_02.dat"), Path.Combine(folder, "dat", "0012_2.dat"));
             var attributes = PmacFactory.Create().GetAttributes("0012", "2", TestEnv.Start)[TestEnv.Start];
             Assert.Equal("m", attributes[2]);
             Assert.Equal("-20", attributes[3]);
@@ -119,17 +121,18 @@ namespace PmacOPC.Tests
         public void OutputRowsSkipDuplicatesOneByOne()
         {
             IPmac pmac = PmacFactory.Create();
-            pmac.InsertNewOutputData(new List<object[]> { new object[] { 12, 1, "0012", TestEnv.Start, 1.5 } });
+            pmac.InsertNewOutputData(new List<object[]> { new object[] { 12, 1, "O'Neil", TestEnv.Start, 1.5 } });
             pmac.InsertNewOutputData(new List<object[]>
             {
                 new object[] { 12, 1, "0012", TestEnv.Start, 9.0 },
-                new object[] { 12, 1, "0012", TestEnv.Start.AddMinutes(1), 2.5 },
+                new object[] { 12, 1, "O'Neil", TestEnv.Start.AddMinutes(1), 2.5 },
                 new object[] { 12, 2, "0012", TestEnv.Start, double.NaN },
             });
-            var rows = TestEnv.Query(output, "SELECT Channel, Timestamp, Data FROM CelloData ORDER BY Timestamp");
+            var rows = TestEnv.Query(output, "SELECT Channel, Timestamp, Data, SiteRef FROM CelloData ORDER BY Timestamp");
             Assert.Equal(2, rows.Count);
             Assert.Equal(1.5, rows[0][2]);
             Assert.Equal("2026-12-01 00:01:00", rows[1][1]);
+            Assert.All(rows, r => Assert.Equal("O'Neil", r[3]));
         }
 
         [Fact]
@@ -144,13 +147,16 @@ namespace PmacOPC.Tests
             pmac.UpdateRequestStatus(id, 3);
             RegistryKey key = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\TellanoLtd\PMACPlusUpdate\MemUpdate" + id.ToString("X8"), false);
             Assert.Equal(12, key.GetValue("PMACID", null));
-            Assert.Equal(Convert.FromHexString("020280021403A1" + "030180020102" + "030180020101"), (byte[])key.GetValue("Message", null));
+            // Values go least significant byte first: 0x1A3 is A3 01.
+            Assert.Equal(Convert.FromHexString("0202800214A301" + "030180020102" + "030180020101"), (byte[])key.GetValue("Message", null));
             Assert.Equal(3, key.SubKeyCount);
-            Assert.NotNull(key.OpenSubKey("MemLocation0003", false));
-            // The request key keeps the location and value of its last item.
-            Assert.Equal(513, key.GetValue("MemStart", null));
-            Assert.Equal(513, key.GetValue("MemEnd", null));
-            Assert.Equal(new byte[] { 0x01 }, (byte[])key.GetValue("MemoryNewValue", null));
+            // Each item's location and value are on its own MemLocation key.
+            RegistryKey first = key.OpenSubKey("MemLocation0001", false);
+            Assert.Equal(532, first.GetValue("MemStart", null));
+            Assert.Equal(533, first.GetValue("MemEnd", null));
+            Assert.Equal(new byte[] { 0xA3, 0x01 }, (byte[])first.GetValue("MemoryNewValue", null));
+            Assert.Equal(513, key.OpenSubKey("MemLocation0003", false).GetValue("MemStart", null));
+            Assert.Null(key.GetValue("MemStart", null));
         }
 
         [Fact]

@@ -104,13 +104,14 @@ namespace PmacOPC.Tests
             pmac.InsertNewRequestItem("2", "2", id, 0x1234);
             pmac.InsertNewRequestItem("2", "3", id, 10);
             pmac.InsertNewRequestItem("2", "2", id, 0x12345);
+            pmac.InsertNewRequestItem("2", "3", id, 0x1A3);
             pmac.InsertNewRequestItem("2", "6", id, 1);
             pmac.InsertNewRequestItem("9", "2", id, 1);
             pmac.UpdateRequestStatus(id, 2);
             Assert.Equal(new object[] { "2026-12-01 08:05:09", "0012", "Cello Alarm Update (OPC-DA)", 2L },
                 TestEnv.Query(database, "SELECT insertDate, siteId, comment, status FROM Request WHERE requestId = " + id).Single());
             var items = TestEnv.Query(database, "SELECT type, start, newValues FROM RequestItem WHERE requestId = " + id + " ORDER BY rowid");
-            Assert.Equal(new[] { "2 532 3412", "3 534 0A", "2 532 034125", "6 514 02" }, items.Select(r => string.Join(" ", r)));
+            Assert.Equal(new[] { "2 532 3412", "3 534 0A", "2 532 230145", "3 534 A301", "6 514 02" }, items.Select(r => string.Join(" ", r)));
         }
 
         [Fact]

@@ -43,10 +43,11 @@ namespace PmacOPC.Tests
         [Fact]
         public void SitesChannelsAndLinesFromTheIniFolder()
         {
+            File.Copy(Path.Combine(dat, "0012_01.dat"), Path.Combine(dat, "0034_10.dat"));
             IPmac pmac = PmacFactory.Create();
             Assert.Equal(new[] { "0012", "0034" }, pmac.GetSiteList());
             Assert.Equal(new[] { "01", "02", "03" }, pmac.GetChannels("0012").OrderBy(c => c));
-            Assert.Equal(new[] { "0012 1", "0012 2", "12 3" }, pmac.GetChannelData().Select(c => c[0] + " " + c[1]).OrderBy(c => c));
+            Assert.Equal(new[] { "0012 1", "0012 2", "0034 10", "12 3" }, pmac.GetChannelData().Select(c => c[0] + " " + c[1]).OrderBy(c => c));
             Assert.Equal(new[] { "Data" }, pmac.GetChannelLines("0012", "1"));
             Assert.Equal(4, pmac.GetChannelLines("12", "3").Count);
         }
@@ -62,6 +63,8 @@ namespace PmacOPC.Tests
             Assert.Equal(new[] { -20f, 30f }, sixteen.Select(p => (float)Math.Round(p.Value, 3)));
             Assert.Equal(new[] { 20f }, pmac.GetData("12", "3", "Min", TestEnv.Start.AddMinutes(2), TestEnv.Start.AddMinutes(2)).Select(p => p.Value));
             Assert.Throws<FileNotFoundException>(() => pmac.GetData("0012", "5", "Data", TestEnv.Start, TestEnv.Start.AddMinutes(1)));
+            // A second file of the same channel does not stop the attributes.
+            File.Copy(Path.Combine(dat, "0012_02.dat"), Path.Combine(dat, "0012_2.dat"));
             Assert.NotEmpty(pmac.GetAttributes("0012", "2", TestEnv.Start));
         }
 
@@ -81,19 +84,19 @@ namespace PmacOPC.Tests
         }
 
         /// <summary>
-        /// A batch whose first row is already stored: that row is skipped and the rest inserted.
+        /// A batch whose first row is already stored: that row is skipped and the rest inserted,
+        /// with the same time and site reference as the batch path stores, whatever the culture.
         /// </summary>
         public static void InsertTwiceSkipsTheDuplicate(string output)
         {
-            // The row-by-row path reads the timestamp as day/month/year text, as the UK machines
-            // the program runs on write it.
-            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("en-GB");
+            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("en-US");
             IPmac pmac = PmacFactory.Create();
-            List<object[]> rows = new List<object[]> { new object[] { 12, 1, "0012", TestEnv.Start, 1.5 } };
+            List<object[]> rows = new List<object[]> { new object[] { 12, 1, "O'Neil", TestEnv.Start, 1.5 } };
             pmac.InsertNewOutputData(rows);
-            rows.Add(new object[] { 12, 1, "0012", TestEnv.Start.AddMinutes(1), 2.5 });
+            rows.Add(new object[] { 12, 1, "O'Neil", TestEnv.Start.AddMinutes(1), 2.5 });
             pmac.InsertNewOutputData(rows);
-            Assert.Equal(new object[] { 1.5, 2.5 }, TestEnv.Query(output, "SELECT Data FROM CelloData ORDER BY Timestamp").Select(r => r[0]));
+            Assert.Equal(new[] { "2026-12-01 00:00:00 1.5 O'Neil", "2026-12-01 00:01:00 2.5 O'Neil" },
+                TestEnv.Query(output, "SELECT Timestamp, Data, SiteRef FROM CelloData ORDER BY Timestamp").Select(r => string.Join(" ", r)));
         }
 
         [Fact]
@@ -111,7 +114,11 @@ namespace PmacOPC.Tests
             object[] request = TestEnv.Query(database, "SELECT RequestAppId, RequestDate, SiteId, Channel, Description, StatusId FROM Request WHERE ID = " + id).Single();
             Assert.Equal(new object[] { 19L, "20261201 08:05:09", 12L, 2L, "Cello Alarm Update (OPC-DA)", 3L }, request);
             var items = TestEnv.Query(database, "SELECT TypeId, Location, NewValue FROM Request_Item WHERE RequestId = " + id + " ORDER BY rowid");
-            Assert.Equal(new[] { "0 532 03A1", "8 514 02", "9 514 01", "0 534 21" }, items.Select(r => string.Join(" ", r)));
+            Assert.Equal(new[] { "0 532 A301", "8 514 02", "9 514 01", "0 534 12" }, items.Select(r => string.Join(" ", r)));
+            // A failing statement is logged and gives -1.
+            TestEnv.Query(database, "DROP TABLE Request");
+            Assert.Equal(-1, pmac.InsertNewRequest("0012", "2", TestEnv.Start, "Cello"));
+            pmac.UpdateRequestStatus(id, 2);
         }
 
         [Fact]

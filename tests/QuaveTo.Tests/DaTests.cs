@@ -37,6 +37,9 @@ namespace QuaveTo.Tests
                 Assert.Equal("1796083215", host.Value("0303.TIMESTAMP001 (Vazao)"));
                 Assert.NotEqual(host.Handle("0303.TIMESTAMP001 (Vazao)"), host.Handle("0303.01 (Vazao).CurrentValue"));
                 Assert.NotEqual(host.Handle("0303.01 (Vazao).LastReadTime"), host.Handle("0303.P001 (Vazao)"));
+                // Channel 17's value and channel 1's high limit share a hash code, not a handle.
+                Tellano.PmacOPC.PmacConnection.HandleToSite handles = new Tellano.PmacOPC.PmacConnection.HandleToSite();
+                Assert.NotEqual(handles.GetHandle(303, 17, 1), handles.GetHandle(303, 1, 2));
                 // Channel 9, the strategy-17 file, the site without a logger file and the file
                 // not named with two channel digits add nothing.
                 Assert.DoesNotContain(names, n => n.Contains("009") || n.StartsWith("0404") || n.Contains("(Hyp)") || n.Contains("006"));
@@ -146,9 +149,9 @@ namespace QuaveTo.Tests
                 string[] messages = Directory.GetDirectories(Path.Combine(host.Folder, "registry", "HKEY_CURRENT_USER", "SOFTWARE", "TellanoLtd", "PMACPlusUpdate"))
                     .Select(k => File.ReadAllText(Path.Combine(k, "Message.Binary"))).OrderBy(m => m).ToArray();
                 // One request a site and channel. Cello6: raw 13107 (3333) of 400; BGS: 90 of 100 is
-                // raw 230 (E6, digits reversed), then the low enable (7, 01); GPS: low threshold (3)
-                // raw 6554 (199A reversed), then the low enable.
-                Assert.Equal(new[] { "02028002103333", "02028002106E030180020101", "0202800212A991030180020101" }, messages);
+                // raw 230 (E6), then the low enable (7, 01); GPS: low threshold (3) raw 6554 (199A,
+                // sent low byte first), then the low enable.
+                Assert.Equal(new[] { "02028002103333", "0202800210E6030180020101", "02028002129A19030180020101" }, messages);
                 // Cello6 channel 2 takes its own volume per pulse: 400 / 5 / (60 / 15) = 20.
                 host.Plugin.WriteItems(new[] { new DeviceItemValue { Handle = host.Handle("0303.ParPAH002 (Caudal)"), Value = 400.0 } }, out errors);
                 cello = File.ReadAllText(Path.Combine(host.Lgr, "0303.lgr"));

@@ -159,6 +159,12 @@ namespace Tellano.PmacOPC.PmacConnection.ClassicPmac
         {
             if (disposing)
             {
+                if (this.connection != null)
+                {
+                    this.connection.Dispose();
+                    this.connection = null;
+                }
+
                 if (this.outputConnection != null)
                 {
                     this.outputConnection.Close();

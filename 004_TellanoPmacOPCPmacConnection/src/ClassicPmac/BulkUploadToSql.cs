@@ -85,7 +85,7 @@ namespace Tellano.PmacOPC.PmacConnection.ClassicPmac
                         // Convert.ToInt16 throws OverflowException for channels outside
                         // -32768..32767, and that record is then logged and dropped. A failed
                         // DateTime cast is not caught and ends the whole load.
-                        outputRecord outRec = new outputRecord(Convert.ToInt32(item[0]), Convert.ToInt16(item[1]), item[2].ToString().Replace("'", "''"), (DateTime)item[3], temp);
+                        outputRecord outRec = new outputRecord(Convert.ToInt32(item[0]), Convert.ToInt16(item[1]), item[2].ToString(), (DateTime)item[3], temp);
                         bulk.internalStore.Add(outRec);
                     }
                 }
@@ -201,9 +201,8 @@ namespace Tellano.PmacOPC.PmacConnection.ClassicPmac
                     cmd.Parameters.AddWithValue("@sn", record[0]);      // SiteId
                     cmd.Parameters.AddWithValue("@c", record[1]);       // Channel
                     cmd.Parameters.AddWithValue("@sr", record[2]);      // SiteRef
-                    // The timestamp is sent as an invariant-culture string, so fractional seconds
-                    // are not sent.
-                    cmd.Parameters.AddWithValue("@ts", ((DateTime)record[3]).ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture));      // Timestamp
+                    // The timestamp is sent as the DateTime itself, as the bulk copy sends it.
+                    cmd.Parameters.AddWithValue("@ts", record[3]);      // Timestamp
                     cmd.Parameters.AddWithValue("@d", record[4]);       // Data
                     try
                     {

@@ -222,11 +222,12 @@ namespace Tellano.PmacOPC.PmacConnection.ClassicPmac
                 else
                 {
                     // Everything else is a bit value so make sure there are the right number of bytes
-                    var chars = value.ToString("X").ToCharArray();
-                    Array.Reverse(chars);
-                    // Hex digits are reversed one character at a time, then padded to an even
-                    // length: 0x1A3 becomes "3A1" and then "03A1", and 0x12 becomes "21".
-                    request = new string(chars).PadLeft(chars.Length % 2 == 0 ? 0 : chars.Length + 1, '0');
+                    string hex = value.ToString("X");
+                    var bytes = StringToByteArray(hex.PadLeft(hex.Length + hex.Length % 2, '0'));
+                    Array.Reverse(bytes);
+                    // Padded to whole bytes, which go least significant first: 0x1A3 becomes
+                    // "01A3" and then "A301", and 0x12 stays "12".
+                    request = Convert.ToHexString(bytes);
                     // Channel 2 type 2 has start 532 = 0x0214, giving "0202800214" followed by the
                     // value digits.
                     cmd = cmd + @"020280" + start.ToString("X4") + request;
@@ -246,10 +247,10 @@ namespace Tellano.PmacOPC.PmacConnection.ClassicPmac
                 SK.SetValue("Message", newMessage);
                 // Create a key for this request so PLC knows what to retrieve
                 RegistryKey IK = SK.CreateSubKey("MemLocation" + (SK.SubKeyCount + 1).ToString("X4"));
-                SK.SetValue("Progress", 0, RegistryValueKind.DWord);
-                SK.SetValue("MemStart", start, RegistryValueKind.DWord);
-                SK.SetValue("MemEnd", end, RegistryValueKind.DWord);
-                SK.SetValue("MemoryNewValue", StringToByteArray(request), RegistryValueKind.Binary);
+                IK.SetValue("Progress", 0, RegistryValueKind.DWord);
+                IK.SetValue("MemStart", start, RegistryValueKind.DWord);
+                IK.SetValue("MemEnd", end, RegistryValueKind.DWord);
+                IK.SetValue("MemoryNewValue", StringToByteArray(request), RegistryValueKind.Binary);
                 IK.Close();
                 SK.Close();
             }
@@ -431,7 +432,9 @@ namespace Tellano.PmacOPC.PmacConnection.ClassicPmac
                         // Attribute ids are fixed numbers: 2 units text, 3 minimum-scale text, 4
                         // "True" or "False" for statistical mode, 9 description, 11 offset plus
                         // the first float, 12 offset.
-                        attributes.Add(startTime, new Dictionary<int, string>());
+                        // Every matching file is keyed by startTime, so the last one's attributes
+                        // are returned.
+                        attributes[startTime] = new Dictionary<int, string>();
                         attributes[startTime].Add(2, scale);
                         attributes[startTime].Add(3, minScaleText);
                         attributes[startTime].Add(4, (mode == 3).ToString()); //Statistics
@@ -502,17 +505,17 @@ namespace Tellano.PmacOPC.PmacConnection.ClassicPmac
                         long count = rate * 100 * (stream.Length - 78) / size;
                         // Widen by one sample interval on each side so the samples bracketing the
                         // requested window are included, e.g. rate 10 moves each end by 1,000 ms.
-                        startTime = startTime.AddMilliseconds(-rate * 100);
-                        endTime = endTime.AddMilliseconds(rate * 100);
+                        DateTime windowStart = startTime.AddMilliseconds(-rate * 100);
+                        DateTime windowEnd = endTime.AddMilliseconds(rate * 100);
                         // The last sample is one interval before the end of the span the samples cover.
                         DateTime fileEndTime = startDate.AddMilliseconds(count - rate * 100);
                         // A file is used only if it overlaps the widened window. The first
                         // overlapping file in listing order supplies the whole result and later
                         // files are not read.
-                        if (startTime <= fileEndTime && endTime > startDate)
+                        if (windowStart <= fileEndTime && windowEnd > startDate)
                         {
-                            DateTime realStartTime = startTime < startDate ? startDate : startTime;
-                            DateTime realEndTime = endTime > fileEndTime ? fileEndTime : endTime;
+                            DateTime realStartTime = windowStart < startDate ? startDate : windowStart;
+                            DateTime realEndTime = windowEnd > fileEndTime ? fileEndTime : windowEnd;
                             // The readers skip from the file's start to realStartTime themselves.
                             stream.Position = 78;
                             // Each mode has a different data format

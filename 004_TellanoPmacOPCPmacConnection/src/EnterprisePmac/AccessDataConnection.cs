@@ -116,7 +116,7 @@ namespace Tellano.PmacOPC.PmacConnection.EnterprisePmac
                     topId = 0;
                 }
             }
-            catch (OleDbException ex)
+            catch (SqlException ex)
             {
                 PmacLogManager.LogWriter.LogException("Error occurred in EnterprisePmac.AccessDataConnection.UpdateTable", ex);
             }
@@ -167,7 +167,7 @@ namespace Tellano.PmacOPC.PmacConnection.EnterprisePmac
                     topId = 0;
                 }
             }
-            catch (OleDbException)
+            catch (SqlException)
             { }
 
             if (outputConn)

@@ -71,7 +71,7 @@ namespace Tellano.PmacOPC.PmacConnection.EnterprisePmac
                         // item.
                         outputRecord record = new outputRecord(((int)Convert.ToInt32(itemRecord[0])), // SiteId
                                                             ((short)Convert.ToInt16(itemRecord[1])), // Channel
-                                                            itemRecord[2].ToString().Replace("'", "''"), // SiteRef
+                                                            itemRecord[2].ToString(), // SiteRef
                                                             (DateTime)itemRecord[3], // Timestamp
                                                              data); // Data
                         csvData.internalStore.Add(record);
@@ -213,20 +213,10 @@ namespace Tellano.PmacOPC.PmacConnection.EnterprisePmac
                     insertCommand.Parameters.AddWithValue("@sn", dataRow[0]);
                     insertCommand.Parameters.AddWithValue("@c", dataRow[1]);
                     insertCommand.Parameters.AddWithValue("@sr", dataRow[2]);
-                    // The timestamp string is expected to start "dd/MM/yyyy". The parameter is
-                    // rebuilt as "yyyy-MM-dd" followed by the rest of the string from index 10 on.
-                    // For example, "dd/MM/yyyy hh:mm:ss" becomes "yyyy-MM-dd hh:mm:ss". A string
-                    // shorter than 10 characters throws ArgumentOutOfRangeException.
-                    String timestamp = dataRow[3].ToString();
-                    // swap day & month around ( To cope with incorrectly formatted dates coming off the PMAC).
-                    insertCommand.Parameters.AddWithValue("@ts",
-						timestamp.Substring(6,4) +
-						"-" +
-						timestamp.Substring(3,2) +
-						"-" +
-						timestamp.Substring(0,2) +
-						timestamp.Substring(10));
-					
+                    // The timestamp goes in as the DateTime itself, as the bulk copy sends it,
+                    // whatever the machine's date format.
+                    insertCommand.Parameters.AddWithValue("@ts", dataRow[3]);
+
                     insertCommand.Parameters.AddWithValue("@d", dataRow[4]);
 
                     try

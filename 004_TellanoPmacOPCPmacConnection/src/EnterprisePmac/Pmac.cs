@@ -101,9 +101,9 @@ namespace Tellano.PmacOPC.PmacConnection.EnterprisePmac
                     string[] entry = new string[2];
                     entry[0] = name[0];
                     entry[1] = name[1];
-                    // Zeros are trimmed from both ends of the channel part. For example, "003"
-                    // becomes "3".
-                    entry[1] = entry[1].Trim(new char[] { '0' });
+                    // Leading zeros are trimmed from the channel part. For example, "003"
+                    // becomes "3" and "10" stays "10".
+                    entry[1] = entry[1].TrimStart(new char[] { '0' });
                     if (entry[0].All(Char.IsDigit) && entry[1].All(Char.IsDigit))
                     {
                         channels.Add(entry);
@@ -193,12 +193,13 @@ namespace Tellano.PmacOPC.PmacConnection.EnterprisePmac
             }
             else
             {
-                // convert the incoming value to a hex string
-                char[] newValueArray = value.ToString("X").ToCharArray();
+                // convert the incoming value to a hex string, padded to whole bytes
+                string hexValue = value.ToString("X");
+                byte[] newValueArray = Convert.FromHexString(hexValue.PadLeft(hexValue.Length + hexValue.Length % 2, '0'));
                 Array.Reverse(newValueArray);
 
-                // return the hex string, padded to the proper length
-                newValue = new String(newValueArray).PadLeft((newValueArray.Length % 2 == 0) ? 0 : newValueArray.Length + 1, '0');
+                // return the hex string, least significant byte first: 0x1A3 gives "A301"
+                newValue = Convert.ToHexString(newValueArray);
             }
 
             // Without a lookup match no item row is written, only a log line.
@@ -343,22 +344,22 @@ namespace Tellano.PmacOPC.PmacConnection.EnterprisePmac
                         long fileRecordsCount = dataRate * 100 * (fstream.Length - 78) / sampleSize;
 
                         //make computations based off the assumption that the Start and End times are going to be in the file.
-                        start = start.AddMilliseconds(0 - (dataRate * 100));
-                        end = end.AddMilliseconds(dataRate * 100);
+                        DateTime windowStart = start.AddMilliseconds(0 - (dataRate * 100));
+                        DateTime windowEnd = end.AddMilliseconds(dataRate * 100);
 
                         DateTime fileEndTime = fileStartTime.AddMilliseconds(fileRecordsCount);
 
                         //check and see if this file has the correct time data.
-                        if (start <= fileEndTime && end > fileStartTime)
+                        if (windowStart <= fileEndTime && windowEnd > fileStartTime)
                         {
 
                             //we have to get the range based off the data range.
 
                             //set Request Start (dataStartTime)
-                            DateTime dataStartTime = (start < fileStartTime) ? fileStartTime : start;
+                            DateTime dataStartTime = (windowStart < fileStartTime) ? fileStartTime : windowStart;
 
                             // set Request End (dataEndTime)
-                            DateTime dataEndTime = (end > fileEndTime) ? fileEndTime : end;
+                            DateTime dataEndTime = (windowEnd > fileEndTime) ? fileEndTime : windowEnd;
                             PmacLogManager.LogWriter.LogInfo("Request start: " + start.ToString()
                                 + " rate:" + dataRate + " range: " + range + " offset: " + offset);
 
@@ -593,9 +594,9 @@ namespace Tellano.PmacOPC.PmacConnection.EnterprisePmac
 
                         DateTime fileEndTime = fileStartTime.AddMilliseconds(fileRecordsCount);
 
-                        // Every file is keyed by the same currentTime, so a second matching file
-                        // makes Dictionary.Add throw ArgumentException.
-                        retAttributes.Add(currentTime, new Dictionary<int, string>());
+                        // Every file is keyed by the same currentTime, so the last matching file's
+                        // attributes are returned.
+                        retAttributes[currentTime] = new Dictionary<int, string>();
                         retAttributes[currentTime].Add(2, siteName);
                         retAttributes[currentTime].Add(3, channelName);
                         retAttributes[currentTime].Add(4, (alarmType == 3).ToString());

@@ -77,7 +77,7 @@ namespace Tellano.PmacOPC.PmacConnection.UtiliCore
                         outputRecord thisRecord = new outputRecord(
                                 Convert.ToInt32(o[0]),
                                 Convert.ToInt16(o[1]),
-                                o[2].ToString().Replace("'", "''"),
+                                o[2].ToString(),
                                 (DateTime)o[3],
                                 dataPoint
                             );
@@ -203,9 +203,7 @@ namespace Tellano.PmacOPC.PmacConnection.UtiliCore
                     cmd.Parameters.AddWithValue("@sn", row[0]);
                     cmd.Parameters.AddWithValue("@c", row[1]);
                     cmd.Parameters.AddWithValue("@sr", row[2]);
-                    string curD = row[3].ToString();
-                    cmd.Parameters.AddWithValue("@ts", curD.Substring(6, 4) + "-" + curD.Substring(3, 2) + "-" 
-                            + curD.Substring(0, 2) + curD.Substring(10));
+                    cmd.Parameters.AddWithValue("@ts", row[3]);
                     cmd.Parameters.AddWithValue("@d", row[4]);
 
                     try

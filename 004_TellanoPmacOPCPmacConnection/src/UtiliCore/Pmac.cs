@@ -529,10 +529,11 @@ namespace Tellano.PmacOPC.PmacConnection.UtiliCore
           }
           else
           {
-            // Other types send value as uppercase hex. With four or more digits, the first two
-            // digit pairs are swapped, e.g. 4660 (0x1234) gives "3412". Negative values give eight
-            // digits.
-            char[] chars = value.ToString("X").ToCharArray();
+            // Other types send value as uppercase hex, padded to whole bytes. With four or more
+            // digits, the first two digit pairs are swapped, e.g. 4660 (0x1234) gives "3412" and
+            // 419 (0x1A3) gives "A301". Negative values give eight digits.
+            string hex = value.ToString("X");
+            char[] chars = hex.PadLeft(hex.Length + hex.Length % 2, '0').ToCharArray();
 
             if (chars.Length >= 4)
             {
@@ -544,8 +545,8 @@ namespace Tellano.PmacOPC.PmacConnection.UtiliCore
               chars[3] = temp2;
             }
 
-            // Even lengths are left alone, and odd lengths get one leading zero. For example, 10
-            // gives "0A", and 0x12345 gives "34125" then "034125".
+            // The length is already even here, so this leaves the text as it is. For example, 10
+            // gives "0A", and 0x12345 is padded to "012345" and swapped to "230145".
             svalue = new string(chars).PadLeft(((chars.Length % 2 == 0) ? 0 : chars.Length + 1), '0');
           }
 
