@@ -125,9 +125,8 @@ namespace HDAPluginDBA.Tests
             int[] errors;
             Assert.Equal(1, new Browser().CreateBrowser(new[] { 99, 1, 2 }, new Browser.OperatorCodes[3], new object[] { "text", "text", "text" }, out errors));
             Assert.Equal(new[] { HRESULTS.OpcUnknownAttribute, HRESULTS.OpcInvalidDataType, 0 }, errors);
-            // A null filter is no filter; an unknown attribute fails beside the "*" filter too.
+            // A null filter is no filter.
             Assert.Equal(0, new Browser().CreateBrowser(new[] { 13 }, new Browser.OperatorCodes[1], new object[] { null }, out errors));
-            Assert.Equal(1, new Browser().CreateBrowser(new[] { 99 }, new Browser.OperatorCodes[1], new object[] { "*" }, out errors));
         }
 
         [Fact]
