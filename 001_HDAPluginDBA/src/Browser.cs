@@ -783,18 +783,9 @@ namespace HDAPluginDBA
         {
             LogWriter.LogDebug("Browser.LoadItemTree");
             
-            // The shared tree is filled in place, so other browsers keep their positions in it.
-            Node branch = root == null ? null : (Node)root.Branches[0];
-            if (branch == null)
-            {
-                root = new Node(String.Empty);
-                root.Tag = "PMAC";
-
-                branch = new Node("Sites");
-                branch.Tag = "Sites";
-                root.Branches.Add(branch);
-                branch.Parent = root;
-            }
+            // The shared tree that CreateBrowser made is filled in place, so other browsers keep
+            // their positions in it.
+            Node branch = (Node)root.Branches[0];
 
             foreach (string s in pmac.GetSiteList())
             {

@@ -48,13 +48,12 @@ namespace HDAPluginDBA.Tests
         /// <summary>
         /// A browser over a tree that starts again from the root alone, as in a new host process.
         /// </summary>
-        private static Browser NewBrowser(object filter = null)
+        private static Browser NewBrowser()
         {
             typeof(Browser).GetField("root", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
             Browser browser = new Browser();
             int[] errors;
-            object[] filters = filter == null ? new object[0] : new[] { filter };
-            Assert.Equal(0, browser.CreateBrowser(filters.Select(f => 13).ToArray(), new Browser.OperatorCodes[filters.Length], filters, out errors));
+            Assert.Equal(0, browser.CreateBrowser(new int[0], new Browser.OperatorCodes[0], new object[0], out errors));
             return browser;
         }
 
