@@ -21,7 +21,7 @@ namespace HDAPluginDBA.Tests
             TestEnv.Dat(Path.Combine(dat, "0012_01.dat"), "Flow North", 2, TestEnv.Start, 600, "l/s", "0", 254, 0, new byte[] { 2, 4, 9, 255, 10, 20 });
             TestEnv.Dat(Path.Combine(dat, "0012_03.dat"), "Stats", 3, TestEnv.Start, 600, "l/s", "0", 254, 0, new byte[] { 200, 10, 100, 5 });
             TestEnv.Dat(Path.Combine(dat, "0034_01.dat"), "Level", 8, TestEnv.Start, 600, "m", "-20", 100, -20, TestEnv.Shorts(0));
-            string site = TestEnv.Database(Path.Combine(folder, "site.db"), "004_TellanoPmacOPCPmacConnection/sql/ClassicSite.sql", "INSERT INTO SiteList VALUES (12, 'North', ''), (34, 'South', '')");
+            string site = TestEnv.Database(Path.Combine(folder, "site.db"), "Tellano.PmacOPC.PmacConnection/sql/ClassicSite.sql", "INSERT INTO SiteList VALUES (12, 'North', ''), (34, 'South', '')");
             TestEnv.Settings(new Dictionary<string, string> { { "PmacType", "Classic" }, { "PmacDatabase", site }, { "PmacDataFolder", dat }, { "OutputConnectionString", "Data Source=" + Path.Combine(folder, "out.db") } });
             File.WriteAllLines(Path.Combine(folder, "Sites.0012.01.Data"), new[]
             {

@@ -24,10 +24,10 @@ namespace PmacOPC.Tests
             TestEnv.Dat(Path.Combine(dat, "0034_1.dat"), "Level", 2, TestEnv.Start, 600, "m", "0", 254, 0, new byte[] { 1 });
             File.WriteAllText(Path.Combine(dat, "0034_x.dat"), "not a channel");
             File.WriteAllText(Path.Combine(dat, "notes.dat"), "no underscore");
-            string site = TestEnv.Database(Path.Combine(folder, "site.db"), "004_TellanoPmacOPCPmacConnection/sql/ClassicSite.sql",
+            string site = TestEnv.Database(Path.Combine(folder, "site.db"), "Tellano.PmacOPC.PmacConnection/sql/ClassicSite.sql",
                 "INSERT INTO SiteList VALUES (12, 'North', ''), (34, 'South', '')",
                 "INSERT INTO ALARMLOG VALUES (12, '20261201001500', '20261201001600', 'High flow', 1), (34, '', '20261201020000', 'Low level', 0), (12, '20261130230000', '20261130230500', 'Old', 0)");
-            output = TestEnv.Database(Path.Combine(folder, "output.db"), "004_TellanoPmacOPCPmacConnection/sql/Output.sql");
+            output = TestEnv.Database(Path.Combine(folder, "output.db"), "Tellano.PmacOPC.PmacConnection/sql/Output.sql");
             TestEnv.Settings(new Dictionary<string, string>
             {
                 { "PmacType", "Classic" },

@@ -26,7 +26,7 @@ namespace PmacOPC.Tests
             TestEnv.Dat(Path.Combine(dat, "0012_01.dat"), "Flow North", 2, TestEnv.Start, 600, "l/s", "0", 254, 10, new byte[] { 0, 127, 255, 254 });
             TestEnv.Dat(Path.Combine(dat, "0012_03.dat"), "Stats", 3, TestEnv.Start, 600, "l/s", "0", 254, 0, new byte[] { 200, 10, 100, 5, 210, 20, 110, 6 });
             database = Path.Combine(folder, "cloud.db");
-            output = TestEnv.Database(Path.Combine(folder, "output.db"), "004_TellanoPmacOPCPmacConnection/sql/Output.sql");
+            output = TestEnv.Database(Path.Combine(folder, "output.db"), "Tellano.PmacOPC.PmacConnection/sql/Output.sql");
             TcpListener free = new TcpListener(IPAddress.Loopback, 0);
             free.Start();
             int port = ((IPEndPoint)free.LocalEndpoint).Port;

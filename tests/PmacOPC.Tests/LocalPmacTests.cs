@@ -22,10 +22,10 @@ namespace PmacOPC.Tests
             TestEnv.Dat(Path.Combine(dat, "0012_01.dat"), "Flow North", 2, TestEnv.Start, 600, "l/s", "0", 254, 10, new byte[] { 0, 127, 255, 254 });
             TestEnv.Dat(Path.Combine(dat, "0012_02.dat"), "Pressure", 10, TestEnv.Start, 600, "m", "-20", 100, -20, TestEnv.Shorts(0, 16383, 32767));
             TestEnv.Dat(Path.Combine(dat, "12_3.dat"), "Stats", 3, TestEnv.Start, 600, "l/s", "0", 254, 0, new byte[] { 200, 10, 100, 5, 210, 20, 110, 6 });
-            database = TestEnv.Database(Path.Combine(folder, "local.db"), "004_TellanoPmacOPCPmacConnection/sql/Local.sql",
+            database = TestEnv.Database(Path.Combine(folder, "local.db"), "Tellano.PmacOPC.PmacConnection/sql/Local.sql",
                 "INSERT INTO SiteList VALUES (12, 'North', ''), (34, 'South', '')",
                 "INSERT INTO ALARMLOG VALUES (12, 3, '2026-12-01 00:15:00', '2026-12-01 00:16:00', 'High flow', 1), (34, 0, NULL, '2026-12-01 02:00:00', 'Low level', 0), (12, 1, NULL, '2026-11-30 23:00:00', 'Old', 0)");
-            output = TestEnv.Database(Path.Combine(folder, "output.db"), "004_TellanoPmacOPCPmacConnection/sql/Output.sql");
+            output = TestEnv.Database(Path.Combine(folder, "output.db"), "Tellano.PmacOPC.PmacConnection/sql/Output.sql");
             string ini = Path.Combine(folder, "pmac.ini");
             File.WriteAllLines(ini, new[] { "[Folders]", "DatDir=" + dat, "LgrDir=" + folder, "; the site database", "[Database]", "ConnStr=Data Source=" + database });
             settings = new Dictionary<string, string>

@@ -32,7 +32,7 @@ namespace QuaveTo.Tests
         {
             Dat = Directory.CreateDirectory(Path.Combine(Folder, "dat")).FullName;
             Lgr = Directory.CreateDirectory(Path.Combine(Folder, "lgr")).FullName;
-            Output = TestEnv.Database(Path.Combine(Folder, "output.db"), "004_TellanoPmacOPCPmacConnection/sql/Output.sql");
+            Output = TestEnv.Database(Path.Combine(Folder, "output.db"), "Tellano.PmacOPC.PmacConnection/sql/Output.sql");
             TestEnv.Dat(Path.Combine(Dat, "0101_01.dat"), "Entrada", 2, TestEnv.Start, 150, "m", "0", 254, 0, new byte[] { 40, 42, 45 });
             TestEnv.Dat(Path.Combine(Dat, "0101_02.dat"), "Saida", 2, TestEnv.Start, 150, "m", "0", 254, 0, new byte[] { 30 });
             TestEnv.Dat(Path.Combine(Dat, "0101_09.dat"), "Nine", 2, TestEnv.Start, 150, "m", "0", 254, 0, new byte[] { 1 });
