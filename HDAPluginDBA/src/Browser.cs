@@ -95,8 +95,8 @@ namespace HDAPluginDBA
                 // attrID; a null attrID throws here.
                 for (int ii = 0; ii < attrID.Length; ii++)
                 {
-                    DefItemAttribute cm;
-                    if (!DBAPlugin.ItemAttributes.TryGetValue(attrID[ii], out cm))
+                    DefItemAttribute attrDef;
+                    if (!DBAPlugin.ItemAttributes.TryGetValue(attrID[ii], out attrDef))
                     {
                         if (errors == null)
                         {
@@ -107,12 +107,12 @@ namespace HDAPluginDBA
                         rtc = 1;
                     }
 
-                    else //cm existiert
+                    else //attrDef existiert
                     {
 
                         if (filter[ii] != null)
                         {
-                            if (filter[ii].GetType() != cm.DataType)
+                            if (filter[ii].GetType() != attrDef.DataType)
                             {
                                 if (errors == null)
                                 {

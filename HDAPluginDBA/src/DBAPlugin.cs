@@ -21,9 +21,9 @@ namespace HDAPluginDBA
              ItemAttributes.Clear();
 
              // standard aggregates that must be supported
-             Aggregates.Add(Definitions.AggregatesOPCbyID[3]);
+             Aggregates.Add(Definitions.AggregatesOPCbyID[(int)AggregateType.OPCHDA_AVERAGE]);
              // Average (3) and count (5) are the only aggregates that ProcessDatapoint handles.
-             Aggregates.Add(Definitions.AggregatesOPCbyID[5]);
+             Aggregates.Add(Definitions.AggregatesOPCbyID[(int)AggregateType.OPCHDA_COUNT]);
 
              // supported item attributes
              foreach (DefItemAttribute attr in Definitions.ItemAttributesOPCdef)

@@ -63,7 +63,7 @@ namespace HDAPluginDBA
 
                     // initialize count
                     // first value is the value in the retrieved interval
-                    int uniqueAge = 1;
+                    int valueCount = 1;
 
                     // count the number of values in the retrieval direction
                     while (true) // for all raw values in the aggregation predicate
@@ -77,7 +77,7 @@ namespace HDAPluginDBA
                         if ((rawDataIndex >= 0) && (rawDataIndex < rawData.Length) &&
                             InInterval(rawData[rawDataIndex].timestamp, intervalEnd, reverse))
                         {
-                            uniqueAge++;
+                            valueCount++;
                         }
                         else  // index out of rawData or point is out of interval
                         {
@@ -89,7 +89,7 @@ namespace HDAPluginDBA
                     dp = new DataPoint();
                     // The count is stored in val and stamped with the interval start, not with the
                     // time of any raw value.
-                    dp.val = uniqueAge; ;
+                    dp.val = valueCount;
                     dp.quality = datapointQuality;
                     dp.timestamp = intervalStart;
 
@@ -131,7 +131,7 @@ namespace HDAPluginDBA
                 // Any other aggregate returns this failure code. Setting rawDataIndex to -1 tells
                 // the caller that no position in the raw data is left to continue from.
                 default:
-                    hr = unchecked((int)0xC0041004);
+                    hr = HRESULTS.OpcInvalidAggregate;
                     rawDataIndex = -1;
                     break;
             } // switch
