@@ -124,7 +124,7 @@ namespace QuaveTo
 
             // Strategy codes that are never read. A DAT header with one of these strategies makes
             // the channel skip, and the same check is repeated per record.
-            int[] hypStrategies = {17, 18, 20, 24, 26, 33};
+            int[] nonUniformStrategies = {17, 18, 20, 24, 26, 33};
 
             Stopwatch insertWatch = new Stopwatch();
             Stopwatch updateWatch = new Stopwatch();
@@ -198,7 +198,7 @@ namespace QuaveTo
                     int curDateHandle = siteHandles.GetHandle(siteId, curChannel, (int)PMACSiteConfiguration.DataMember.RdTim);
                     // The channel's CurrentValue item (function 9), which holds the same value as
                     // the value item.
-                    int curUnixHandle = siteHandles.GetHandle(siteId, curChannel, 9);
+                    int curValueHandle = siteHandles.GetHandle(siteId, curChannel, 9);
                     int curSecHandle = siteHandles.GetHandle(siteId, curChannel, (int)PMACSiteConfiguration.DataMember.RdSecs);
 
                     double curDatumValue = 0;
@@ -277,7 +277,7 @@ namespace QuaveTo
                         DatHeader curHeader = DatFileReader.ReadHeader(curStrategyFile);
                         // The header is read first so excluded strategies are rejected before the
                         // full DAT reader is built.
-                        if (hypStrategies.Contains((int)curHeader.Strategy))
+                        if (nonUniformStrategies.Contains((int)curHeader.Strategy))
                         {
                             //  Do not process DAT files with non-uniform strategies
                             throw new Exception("ServerAdapt.RefreshThread: Ignoring DAT file with non-uniform strategy for site " + paddedSiteId + ", channel " + paddedChannel);
@@ -378,7 +378,7 @@ namespace QuaveTo
                     PmacLogManager.LogWriter.LogInfo("ServerAdapt.RefreshThread: Create objects for database write");
                     foreach (IDataRecord curRecord in curChannelData)
                     {
-                        if (hypStrategies.Contains((int)curDATHandle.Contents.Header.Strategy))
+                        if (nonUniformStrategies.Contains((int)curDATHandle.Contents.Header.Strategy))
                         {
                             PmacLogManager.LogWriter.LogInfo("Skipping record of strategy " + curDATHandle.Contents.Header.Strategy + " for site " + paddedSiteId + ", channel " + paddedChannel);
                             continue;
@@ -408,7 +408,7 @@ namespace QuaveTo
                             if (!shutdown)
                             {
                                 PmacEventSource.UpdateItem(curChannelHandle, Math.Round(curDatumValue, 3), cbSetItemValue);
-                                PmacEventSource.UpdateItem(curUnixHandle, Math.Round(curDatumValue, 3), cbSetItemValue); 
+                                PmacEventSource.UpdateItem(curValueHandle, Math.Round(curDatumValue, 3), cbSetItemValue); 
 
                                 string timeOfLastRead = string.Empty;
                                 if (timeFormat.Equals("Unix"))

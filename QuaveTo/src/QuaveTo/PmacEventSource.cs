@@ -353,18 +353,18 @@ namespace QuaveTo
                     PmacLogManager.LogWriter.LogInfo("Opening " + pmacDataFolder + siteIDStrPad + "_" + channelStrPad2 + ".dat");
                     try
                     {
-                        string cmDatFile = pmacDataFolder + siteIDStrPad + "_" + channelStrPad2 + ".dat";
+                        string datFile = pmacDataFolder + siteIDStrPad + "_" + channelStrPad2 + ".dat";
 
                         #region do not open dat file if strategy is not of interest
-                        DatHeader qq = DatFileReader.ReadHeader(cmDatFile);
+                        DatHeader datHeader = DatFileReader.ReadHeader(datFile);
                         // DAT files whose strategy is in strategyFilter are rejected here, before
                         // the full file is opened. The exception sends control to the catch below,
                         // which logs it and pads the slots with nulls.
-                        if (strategyFilter.Contains( (int)qq.Strategy ))
+                        if (strategyFilter.Contains( (int)datHeader.Strategy ))
                             throw new Exception("AppPlugin.RefreshThread: Ignoring DAT file with non-uniform strategy for site " + siteIDStrPad + ", channel " + channelStrPad2);
                         #endregion
 
-                        datFileReader = new DatFileReader(cmDatFile);
+                        datFileReader = new DatFileReader(datFile);
 
                         if (datFileReader == null)
                         {
@@ -676,7 +676,7 @@ namespace QuaveTo
                                 // × volumePerPulse × (60 / logRate). For example, a count of 6
                                 // with 0.5 per pulse and logRate 15 gives 6 × 0.5 × 4 = 12.
                                 // WriteItems applies the inverse.
-                                var aid = c6lgr.Alarms.Channels.Select(ach =>
+                                var alarmChannels = c6lgr.Alarms.Channels.Select(ach =>
                                 {
                                     double ccvol = 0.0;
                                     int logRate = 0;
@@ -756,14 +756,14 @@ namespace QuaveTo
                                     };
                                 }
 
-                                // aid is indexed by channel - 1. This assumes the alarm table
+                                // alarmChannels is indexed by channel - 1. This assumes the alarm table
                                 // lists channels in channel order, starting at 1.
                                 _proxyAlarmHighItemData = new ItemData()
                                 {
                                     name = siteIDStrPad + ".ParPAH" + channelStrPad3 + " (" + file_Desc + ")",
                                     handle = IDToHandle.GetHandle(siteID, channel, 2),
                                     itemDefs = _sharedDefs_GoodReadWriteR_FLT,
-                                    Value = aid[channel - 1].HighThreshold
+                                    Value = alarmChannels[channel - 1].HighThreshold
                                 };
 
                                 _proxyAlarmLowItemData = new ItemData()
@@ -771,7 +771,7 @@ namespace QuaveTo
                                     name = siteIDStrPad + ".ParPAL" + channelStrPad3 + " (" + file_Desc + ")",
                                     handle = IDToHandle.GetHandle(siteID, channel, 3),
                                     itemDefs = _sharedDefs_GoodReadWriteR_FLT,
-                                    Value = aid[channel - 1].LowThreshold
+                                    Value = alarmChannels[channel - 1].LowThreshold
                                 };
 
                                 _proxyAlarmStateHighItemData = new ItemData()
@@ -819,7 +819,7 @@ namespace QuaveTo
                                     name = siteIDStrPad + "." + channelStrPad2 + " (" + file_Desc + ").HighAlarm.Threshold",
                                     handle = IDToHandle.GetHandle(siteID, channel, 10),
                                     itemDefs = _sharedDefs_GoodReadWriteR_FLT,
-                                    Value = aid[channel - 1].HighThreshold
+                                    Value = alarmChannels[channel - 1].HighThreshold
                                 };
 
                                 _proxyAlarmLowEUItemData = new ItemData()
@@ -827,7 +827,7 @@ namespace QuaveTo
                                     name = siteIDStrPad + "." + channelStrPad2 + " (" + file_Desc + ").LowAlarm.Threshold",
                                     handle = IDToHandle.GetHandle(siteID, channel, 11),
                                     itemDefs = _sharedDefs_GoodReadWriteR_FLT,
-                                    Value = aid[channel - 1].LowThreshold
+                                    Value = alarmChannels[channel - 1].LowThreshold
                                 };
 
                                 _proxyValueTriggHighItemData = new ItemData()
@@ -1616,7 +1616,7 @@ namespace QuaveTo
 			else if( typ == typeof( ushort ) )
 				return (ushort)0;
 			else if( typ == typeof( int ) )
-				return (int)0;
+				return 0;
 			else if( typ == typeof( uint ) )
 				return (uint)0;
 			else if( typ == typeof( long ) )
