@@ -77,15 +77,15 @@ namespace Tellano.PmacOPC.PmacConnection.ClassicPmac
             {
                 try
                 {
-                    double temp = Convert.ToDouble(item[4]);
+                    double data = Convert.ToDouble(item[4]);
                     // Double.Equals treats NaN as equal to NaN, so readings whose value is NaN are
                     // skipped here.
-                    if (!temp.Equals(Double.NaN))
+                    if (!data.Equals(Double.NaN))
                     {
                         // Convert.ToInt16 throws OverflowException for channels outside
                         // -32768..32767, and that record is then logged and dropped. A failed
                         // DateTime cast is not caught and ends the whole load.
-                        outputRecord outRec = new outputRecord(Convert.ToInt32(item[0]), Convert.ToInt16(item[1]), item[2].ToString(), (DateTime)item[3], temp);
+                        outputRecord outRec = new outputRecord(Convert.ToInt32(item[0]), Convert.ToInt16(item[1]), item[2].ToString(), (DateTime)item[3], data);
                         bulk.internalStore.Add(outRec);
                     }
                 }

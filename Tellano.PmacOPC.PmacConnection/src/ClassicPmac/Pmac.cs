@@ -190,7 +190,6 @@ namespace Tellano.PmacOPC.PmacConnection.ClassicPmac
             // Parsed before the lookup, so a non-numeric type throws FormatException even though
             // it could never match.
             int requestType = Convert.ToInt32(type);
-            int requestValue = Convert.ToInt32(value);
             // Matching is by exact string, so channel must be unpadded ("1", not "01") and in 1–8,
             // and type one of "2", "3", "6" or "7". With no match nothing is written and no error
             // is raised.

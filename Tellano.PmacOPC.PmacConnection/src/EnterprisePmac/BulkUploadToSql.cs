@@ -55,7 +55,7 @@ namespace Tellano.PmacOPC.PmacConnection.EnterprisePmac
         /// <returns>BulkUploadToSql</returns>
         public static BulkUploadToSql Load(List<Object[]> newRecordItems)
         {
-            BulkUploadToSql csvData = new BulkUploadToSql();
+            BulkUploadToSql bulk = new BulkUploadToSql();
 
             // Each item is expected as { siteId, channel, siteRef, timestamp, value }.
             foreach (Object[] itemRecord in newRecordItems)
@@ -69,12 +69,12 @@ namespace Tellano.PmacOPC.PmacConnection.EnterprisePmac
                         // Convert.ToInt32 and ToInt16 throw OverflowException for values out of
                         // range, for example a channel above 32767. The catch below skips that
                         // item.
-                        outputRecord record = new outputRecord(((int)Convert.ToInt32(itemRecord[0])), // SiteId
-                                                            ((short)Convert.ToInt16(itemRecord[1])), // Channel
+                        outputRecord record = new outputRecord(Convert.ToInt32(itemRecord[0]), // SiteId
+                                                            Convert.ToInt16(itemRecord[1]), // Channel
                                                             itemRecord[2].ToString(), // SiteRef
                                                             (DateTime)itemRecord[3], // Timestamp
                                                              data); // Data
-                        csvData.internalStore.Add(record);
+                        bulk.internalStore.Add(record);
                     }
                 }
                 catch (OverflowException)
@@ -84,7 +84,7 @@ namespace Tellano.PmacOPC.PmacConnection.EnterprisePmac
                 }
             }
 
-            return csvData;
+            return bulk;
         }
 
 

@@ -177,18 +177,17 @@ namespace Tellano.PmacOPC.PmacConnection.EnterprisePmac
 
             // type must be numeric text, or Convert throws FormatException before any insert.
             int enumValue = Convert.ToInt32(type);
-            int incomingValue = Convert.ToInt32(value);
 
             // actual channel/type map
             if (6 == enumValue)  // Disable/enable alarms channel
             {
                 // Value 1 picks type id 8. Any other value picks 9.
-                typeId = incomingValue == 1 ? "8" : "9";
+                typeId = value == 1 ? "8" : "9";
                 newValue = "02";
             }
             else if (7 == enumValue)  // Disable/enable Complete Retrieval alarm
             {
-                typeId = incomingValue == 1 ? "8" : "9";
+                typeId = value == 1 ? "8" : "9";
                 newValue = "01";
             }
             else
@@ -262,7 +261,7 @@ namespace Tellano.PmacOPC.PmacConnection.EnterprisePmac
                 // open file
                 foreach (FileInfo file in files)
                 {
-                    int alarmType = 0;
+                    int strategy = 0;
                     string channelName = string.Empty;
                     using (Stream fstream = fileManager.GetReadFile(file.FullName))
                     {
@@ -274,7 +273,7 @@ namespace Tellano.PmacOPC.PmacConnection.EnterprisePmac
                             fstream.Position = 30;
 
                         // read data type
-                        alarmType = fstream.ReadByte();
+                        strategy = fstream.ReadByte();
 
                         // read start time
                         byte[] dateBytes = new byte[12];
@@ -332,11 +331,11 @@ namespace Tellano.PmacOPC.PmacConnection.EnterprisePmac
 
                         // calculate sample size (index format is always 4 bytes)
                         int sampleSize = 2;  // Statistical, and 8-bit
-                        if (3 == alarmType)  // Statistical data has 4 bytes
+                        if (3 == strategy)  // Statistical data has 4 bytes
                         {
                             sampleSize = 4;
                         }
-                        else if (2 == alarmType) // 16-bit values have 2 bytes
+                        else if (2 == strategy) // 16-bit values have 2 bytes
                         {
                             sampleSize = 1;
                         }
@@ -367,7 +366,7 @@ namespace Tellano.PmacOPC.PmacConnection.EnterprisePmac
                             fstream.Position = 78;
                             // Types 8 and 10 are read as two-byte samples and type 3 as four-byte
                             // records. Every other type is read one byte per sample.
-                            switch (alarmType)
+                            switch (strategy)
                             {
                                 case 3:
                                     return GetStatisticalReadings(fstream, fileStartTime, dataStartTime, dataStartTime, dataRate, range,
@@ -443,7 +442,7 @@ namespace Tellano.PmacOPC.PmacConnection.EnterprisePmac
                     else if (matchingFile.LastWriteTime > selectedFile.LastWriteTime)
                         selectedFile = matchingFile;
 
-                int alarmType = 0;
+                int strategy = 0;
                 string siteName = string.Empty;
                 using (Stream fstream = fileManager.GetReadFile(selectedFile.FullName))
                 {
@@ -451,7 +450,7 @@ namespace Tellano.PmacOPC.PmacConnection.EnterprisePmac
                         fstream.Position = 30;
 
                     // read data type
-                    alarmType = fstream.ReadByte();
+                    strategy = fstream.ReadByte();
 
                     // Move position by 14 to get to site name
                     fstream.Position = fstream.Position + 14;
@@ -470,7 +469,7 @@ namespace Tellano.PmacOPC.PmacConnection.EnterprisePmac
                 }
                 // Statistical files (type 3) expose four lines. All others expose a single "Data"
                 // line.
-                if (alarmType == 3)
+                if (strategy == 3)
                     return new ReadOnlyCollection<string>(new List<string> { "Min", "Max", "Mean", "Standard Deviation" });
                 else
                     return new ReadOnlyCollection<string>(new List<string> { "Data" });
@@ -497,7 +496,7 @@ namespace Tellano.PmacOPC.PmacConnection.EnterprisePmac
                 // open file
                 foreach (FileInfo file in files)
                 {
-                    int alarmType = 0;
+                    int strategy = 0;
                     string siteName = string.Empty;
                     using (Stream fstream = fileManager.GetReadFile(file.FullName))
                     {
@@ -518,7 +517,7 @@ namespace Tellano.PmacOPC.PmacConnection.EnterprisePmac
                         siteId = System.Text.Encoding.ASCII.GetString(idBytes.ToArray());
 
                         // read data type
-                        alarmType = fstream.ReadByte();
+                        strategy = fstream.ReadByte();
 
                         // read start time
                         byte[] dateBytes = new byte[12];
@@ -581,11 +580,11 @@ namespace Tellano.PmacOPC.PmacConnection.EnterprisePmac
 
                         // calculate sample size (index format is always 4 bytes)
                         int sampleSize = 2;  // Statistical, and 8-bit
-                        if (alarmType == 3)  // Statistical data has 4 bytes
+                        if (strategy == 3)  // Statistical data has 4 bytes
                         {
                             sampleSize = 4;
                         }
-                        else if (alarmType == 2) // 16-bit values have 2 bytes
+                        else if (strategy == 2) // 16-bit values have 2 bytes
                         {
                             sampleSize = 1;
                         }
@@ -599,7 +598,7 @@ namespace Tellano.PmacOPC.PmacConnection.EnterprisePmac
                         retAttributes[currentTime] = new Dictionary<int, string>();
                         retAttributes[currentTime].Add(2, siteName);
                         retAttributes[currentTime].Add(3, channelName);
-                        retAttributes[currentTime].Add(4, (alarmType == 3).ToString());
+                        retAttributes[currentTime].Add(4, (strategy == 3).ToString());
                         retAttributes[currentTime].Add(9, siteId);
                         // Key 11 is the value a full-scale sample maps to. For example, offset -5
                         // and range 20 give 15.
@@ -689,7 +688,6 @@ namespace Tellano.PmacOPC.PmacConnection.EnterprisePmac
             if (ConfigurationManager.Configuration.ConvertBaseSystemTime.Equals("true"))
             {
                 PmacLogManager.LogWriter.LogInfo("Converting:" + inputTime.ToString());
-                DateTime now = DateTime.Now;
                 // BaseUtcOffset leaves daylight saving out. For example, a zone at UTC-5 always
                 // shifts by -5 h.
                 TimeSpan Difference = TimeZoneInfo.Local.BaseUtcOffset;
@@ -769,11 +767,11 @@ namespace Tellano.PmacOPC.PmacConnection.EnterprisePmac
                     // Daylight saving is applied to the local reading time before ToUniversalTime,
                     // so both adjustments land on the returned time.
                     DateTime t = AdjustTimeForDaylightSavings(readTime);
-                    PmacLogManager.LogWriter.LogInfo(t.ToUniversalTime().ToShortTimeString() + " : " + (Single)((readByte * range) / 254 + offset));
+                    PmacLogManager.LogWriter.LogInfo(t.ToUniversalTime().ToShortTimeString() + " : " + ((readByte * range) / 254 + offset));
                     // Scaling maps 254 to offset + range. For example, byte 127 with range 10 and
                     // offset 2 gives 7.0. Byte 255 is left out, but its time slot is still
                     // counted.
-                    retVal.Add(new PmacDataPoint(t.ToUniversalTime(), (Single)((readByte * range) / 254 + offset)));
+                    retVal.Add(new PmacDataPoint(t.ToUniversalTime(), (readByte * range) / 254 + offset));
                 }
                 readTime = readTime.AddMilliseconds(100 * rate);
             }
@@ -843,7 +841,7 @@ namespace Tellano.PmacOPC.PmacConnection.EnterprisePmac
                 if (255 != readByte)
                 {
                     DateTime t = AdjustTimeForDaylightSavings(readTime);
-                    retVal.Add(new PmacDataPoint(t.ToUniversalTime(), (Single)((readByte * range) / 254 + offset)));
+                    retVal.Add(new PmacDataPoint(t.ToUniversalTime(), (readByte * range) / 254 + offset));
                 }
                 readTime = readTime.AddMilliseconds(100 * rate);
             }
@@ -879,17 +877,17 @@ namespace Tellano.PmacOPC.PmacConnection.EnterprisePmac
 
                 // Each sample is two bytes, low byte first, read as a signed 16-bit value. For
                 // example, bytes 0x10 0x27 give 10000.
-                Int16 readByte = BitConverter.ToInt16(new byte[2] { (byte)lowByte, (byte)highByte }, 0);
+                Int16 readValue = BitConverter.ToInt16(new byte[2] { (byte)lowByte, (byte)highByte }, 0);
 
                 // Samples equal to 32767 or 16255 are left out of the result, but readTime still
                 // advances one period, so the readings after them keep their time slots.
-                if ((32767 != readByte) && (16255 != readByte))
+                if ((32767 != readValue) && (16255 != readValue))
                 {
                     DateTime t = AdjustTimeForDaylightSavings(readTime);
-                    PmacLogManager.LogWriter.LogInfo(t.ToUniversalTime().ToString() + " : raw:" + readByte + " eng:" + (Single)((readByte * range) / 32766 + offset));
+                    PmacLogManager.LogWriter.LogInfo(t.ToUniversalTime().ToString() + " : raw:" + readValue + " eng:" + ((readValue * range) / 32766 + offset));
                     // Scaling maps 32766 to offset + range. For example, raw 16383 with range 10
                     // and offset 0 gives 5.0.
-                    retVal.Add(new PmacDataPoint(t.ToUniversalTime(), (Single)((readByte * range) / 32766 + offset)));
+                    retVal.Add(new PmacDataPoint(t.ToUniversalTime(), (readValue * range) / 32766 + offset));
                 }
                 readTime = readTime.AddMilliseconds(100 * rate);
             }

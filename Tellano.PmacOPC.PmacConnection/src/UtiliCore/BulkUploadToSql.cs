@@ -174,10 +174,10 @@ namespace Tellano.PmacOPC.PmacConnection.UtiliCore
         /// <param name="accessConn"></param>
         private void WriteToDatabase(SqlConnection accessConn)
         {
-            using (SqlBulkCopy sqlConn = new SqlBulkCopy(accessConn, SqlBulkCopyOptions.TableLock | SqlBulkCopyOptions.FireTriggers | SqlBulkCopyOptions.UseInternalTransaction, null))
+            using (SqlBulkCopy bulkCopy = new SqlBulkCopy(accessConn, SqlBulkCopyOptions.TableLock | SqlBulkCopyOptions.FireTriggers | SqlBulkCopyOptions.UseInternalTransaction, null))
             {
-                sqlConn.DestinationTableName = this.tableName;
-                sqlConn.WriteToServer(this.dataTable);
+                bulkCopy.DestinationTableName = this.tableName;
+                bulkCopy.WriteToServer(this.dataTable);
                 this.dataTable.Clear();
                 this.recordCount = 0;
             }

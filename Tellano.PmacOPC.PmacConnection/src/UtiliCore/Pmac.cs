@@ -696,12 +696,12 @@ namespace Tellano.PmacOPC.PmacConnection.UtiliCore
 
       // Substreams are 0 Max, 1 Min, 2 Mean and 3 Standard Deviation. Any other line, including
       // "Data", reads substream 2.
-      int channel = (line == "Max" ? 0 : line == "Min" ? 1 : line == "Mean" ? 2 : line == "Standard Deviation" ? 3 : 2);
+      int substream = (line == "Max" ? 0 : line == "Min" ? 1 : line == "Mean" ? 2 : line == "Standard Deviation" ? 3 : 2);
 
 
       string resp = UtiliCoreRequest("Data.ashx/GetPMACData?streamId=" + pmacId + "_" + channelNumber +
                                      "&start=" + start + "&end=" + end +
-                                     "&substream=" + channel);
+                                     "&substream=" + substream);
       // An empty response, which every request failure also produces, throws
       // FileNotFoundException. A valid empty array returns an empty collection.
       if (resp != null && 0 < resp.Length)
@@ -737,19 +737,19 @@ namespace Tellano.PmacOPC.PmacConnection.UtiliCore
       string resp = UtiliCoreRequest("DataSupportService.ashx/GetLatestAlarms?{\"lastExported\":" + start + "}");
       if (resp != null && 0 < resp.Length)
       {
-        AlarmList[] likAlarms = JsonConvert.DeserializeObject<AlarmList[]>(resp);
-        foreach (AlarmList likAlarm in likAlarms)
+        AlarmList[] alarmRecords = JsonConvert.DeserializeObject<AlarmList[]>(resp);
+        foreach (AlarmList alarmRecord in alarmRecords)
         {
-          DateTime alarmDate = new DateTime(this.epoch.Ticks + (likAlarm.alarmDate * 10000));
-          DateTime entryDate = new DateTime(this.epoch.Ticks + (likAlarm.entryDate * 10000));
+          DateTime alarmDate = new DateTime(this.epoch.Ticks + (alarmRecord.alarmDate * 10000));
+          DateTime entryDate = new DateTime(this.epoch.Ticks + (alarmRecord.entryDate * 10000));
 
           // Descriptions get a prefix such as "Ch 3: " only when channel is above 0.
           PmacAlarm alarm = new PmacAlarm(
-                int.Parse(likAlarm.siteId.ToString()),
-                likAlarm.channel,
+                alarmRecord.siteId,
+                alarmRecord.channel,
                 entryDate,
                 alarmDate,
-                ((likAlarm.channel > 0) ? ("Ch " + likAlarm.channel + ": ") : "") + likAlarm.description
+                ((alarmRecord.channel > 0) ? ("Ch " + alarmRecord.channel + ": ") : "") + alarmRecord.description
                 );
           alarms.Add(alarm);
         }
