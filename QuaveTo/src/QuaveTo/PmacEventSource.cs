@@ -756,8 +756,8 @@ namespace QuaveTo
                                     };
                                 }
 
-                                // alarmChannels is indexed by channel - 1. This assumes the alarm table
-                                // lists channels in channel order, starting at 1.
+                                // alarmChannels is indexed by channel - 1. This assumes the alarm
+                                // table lists channels in channel order, starting at 1.
                                 _proxyAlarmHighItemData = new ItemData()
                                 {
                                     name = siteIDStrPad + ".ParPAH" + channelStrPad3 + " (" + file_Desc + ")",
